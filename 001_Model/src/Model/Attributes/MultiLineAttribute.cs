@@ -1,0 +1,11 @@
+using System;
+
+namespace Model.Attributes
+{
+	public class MultiLineAttribute : Attribute
+	{
+		public MultiLineAttribute()
+        {
+		}
+    }
+}

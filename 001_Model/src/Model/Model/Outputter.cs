@@ -1,0 +1,12 @@
+using System;
+using System.Collections.Generic;
+
+namespace Model
+{
+    public partial class Template
+    {
+        private readonly ParseTreeNode _compiled;
+
+        public Dictionary<string, Func<object, List<object>, object>> Filters { get; }
+    }
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace Manager
+{
+    public interface IObjectSelectorPresenter
+    {
+        object SelectObject(Type type);
+    }
+}

@@ -1,0 +1,7 @@
+namespace Manager.UI
+{
+    public interface IClosable
+    {
+        void Close();
+    }
+}

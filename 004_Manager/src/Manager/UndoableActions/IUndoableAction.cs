@@ -1,0 +1,8 @@
+namespace Manager.UndoableActions
+{
+    public interface IUndoableAction
+    {
+        void Do();
+        void Undo();
+    }
+}
