@@ -137,7 +137,7 @@ namespace Model.Actions
         {
             PRINTER_DEFAULTS defaultSettings = new PRINTER_DEFAULTS();
             defaultSettings.DesiredPrinterAccess = PRINTER_ACCESS_MASK.PRINTER_ACCESS_USE;
-            using (RawPrint.SafePrinter printer = RawPrint.SafePrinter.OpenPrinter(this._printerName, ref defaultSettings))
+            using (SafePrinter printer = SafePrinter.OpenPrinter(this._printerName, ref defaultSettings))
             {
                 var attributes = printer.GetPrinter().Status;
                 if ((attributes & 0x00000001u) != 0) // paused
@@ -174,7 +174,7 @@ namespace Model.Actions
         {
             PRINTER_DEFAULTS defaultSettings = new PRINTER_DEFAULTS();
             defaultSettings.DesiredPrinterAccess = PRINTER_ACCESS_MASK.PRINTER_ACCESS_USE;
-            using (RawPrint.SafePrinter printer = RawPrint.SafePrinter.OpenPrinter(this._printerName, ref defaultSettings))
+            using (SafePrinter printer = SafePrinter.OpenPrinter(this._printerName, ref defaultSettings))
             {
                 var printerInfo = printer.GetPrinter();
                 var jobs = printerInfo.cJobs;

@@ -44,7 +44,7 @@ namespace Model
             Dictionary[path] = new Variable(value);
         }
 
-        public object GetValue(string path)
+        public dynamic GetValue(string path)
         {
             var parts = path.ToLower().Split('.');
             if (parts.Length == 0)

@@ -1,4 +1,4 @@
-namespace Templates
+namespace Model
 {
     public enum NodeType
     {
@@ -25,5 +25,7 @@ namespace Templates
         Number,
 
         Filter,
+
+        PowerShell,
     }
 }

@@ -1,4 +1,4 @@
-namespace Templates
+namespace Model
 {
     public enum TokenType
     {

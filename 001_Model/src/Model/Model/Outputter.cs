@@ -6,7 +6,5 @@ namespace Model
     public partial class Template
     {
         private readonly ParseTreeNode _compiled;
-
-        public Dictionary<string, Func<object, List<object>, object>> Filters { get; }
     }
 }

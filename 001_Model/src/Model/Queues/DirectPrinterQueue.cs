@@ -8,7 +8,6 @@ using System.Text;
 using System.Threading;
 using System.Xml.Serialization;
 using Model.Actions;
-using Model.History;
 using Model.Logging;
 using Model.Properties;
 

@@ -10,8 +10,6 @@ using System.Runtime.InteropServices;
 using System.Threading;
 using System.Xml.Serialization;
 using Model.Actions;
-using Model.History;
-using Model.JobInformation;
 using Model.Logging;
 using Model.Properties;
 

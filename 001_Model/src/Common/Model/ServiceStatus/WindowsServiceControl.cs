@@ -2,6 +2,8 @@ using System.Diagnostics;
 using System.Linq;
 
 using frogmore.winsvc;
+using Enumerations = frogmore.winsvc.Enumerations;
+using Flags = frogmore.winsvc.Flags;
 
 using Log = Model.Logging.Logger;
 

@@ -168,7 +168,7 @@ namespace Model
             return new WriteFile
             {
                 Destination = ConvertTemplate(xml?.Element("Path")?.Value),
-                Mode = xml?.Element("Append")?.Value == "true" ? WriteFile.WriteMode.Append : WriteFile.WriteMode.Create
+                Mode = xml?.Element("Append")?.Value == "true" ? WriteFile.WriteMode.Append : WriteFile.WriteMode.Overwrite
             };
         }
 

@@ -1,4 +1,3 @@
-using Model.Content;
 using Model.Logging;
 using Model.Properties;
 using System;

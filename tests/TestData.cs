@@ -1,0 +1,27 @@
+using System;
+using System.IO;
+using System.Runtime.CompilerServices;
+
+namespace System.Runtime.CompilerServices
+{
+    [AttributeUsage(AttributeTargets.Method)]
+    internal sealed class ModuleInitializerAttribute : Attribute
+    {
+    }
+}
+
+namespace Tests
+{
+    /// <summary>Keeps the tests' configuration, logs and spooler state in a folder of their own.</summary>
+    internal static class TestData
+    {
+        public static readonly string Directory = Path.Combine(Path.GetTempPath(), "printdistributor-tests-" + Guid.NewGuid().ToString("N"));
+
+        [ModuleInitializer]
+        internal static void Initialise()
+        {
+            System.IO.Directory.CreateDirectory(Directory);
+            Environment.SetEnvironmentVariable("PRINTDISTRIBUTOR_DATA", Directory);
+        }
+    }
+}
