@@ -96,7 +96,7 @@ namespace System.Management.Automation
             if (Runspace == null || !Runspace.IsOpen)
                 throw new InvalidOperationException("The runspace is not open.");
 
-            var helper = Path.Combine(Path.GetDirectoryName(typeof(PowerShell).Assembly.Location), "powershell", "PowerShellHelper.dll");
+            var helper = Path.Combine(Path.GetDirectoryName(new Uri(typeof(PowerShell).Assembly.CodeBase).LocalPath), "powershell", "PowerShellHelper.dll");
             var startInfo = new ProcessStartInfo("dotnet", "\"" + helper + "\"")
             {
                 UseShellExecute = false,
