@@ -128,7 +128,7 @@ namespace frogmore.winsvc
                     throw new Win32Exception(ERROR_SERVICE_ALREADY_RUNNING);
                 var binary = record.BinaryPath.Trim('"');
                 var process = Process.Start(new ProcessStartInfo("mono-service",
-                    $"--no-daemon -l:\"{Path.Combine(StateDirectory, _name + ".lock")}\" -d:\"{Path.GetDirectoryName(binary)}\" \"{binary}\"")
+                    $"--no-daemon -l:\"{Path.Combine(StateDirectory, _name.Replace(' ', '_') + ".lock")}\" -d:\"{Path.GetDirectoryName(binary)}\" \"{binary}\"")
                 {
                     UseShellExecute = false
                 });
