@@ -22,6 +22,8 @@ namespace Tests
         {
             System.IO.Directory.CreateDirectory(Directory);
             Environment.SetEnvironmentVariable("PRINTDISTRIBUTOR_DATA", Directory);
+            Environment.SetEnvironmentVariable("WINSPOOL_DIR", Path.Combine(Directory, "spooler"));
+            Environment.SetEnvironmentVariable("WINSVC_STATE_DIR", Path.Combine(Directory, "scm"));
         }
     }
 }

@@ -1,0 +1,121 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Threading;
+using Model;
+using Model.Actions;
+using Model.Queues;
+using Model.Transactions;
+using Xunit;
+
+namespace Tests
+{
+    [Collection("Spooler")]
+    public class SpoolerTests
+    {
+        private static string SpoolTool(params string[] args)
+        {
+            var startInfo = new ProcessStartInfo(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "spooltool"),
+                string.Join(" ", args.Select(a => "\"" + a + "\""))) { UseShellExecute = false, RedirectStandardOutput = true };
+            using (var process = Process.Start(startInfo))
+            {
+                var output = process.StandardOutput.ReadToEnd();
+                process.WaitForExit();
+                return output;
+            }
+        }
+
+        private static Context Job(string data, string user = "carol")
+        {
+            var context = new Context();
+            context.SetValue("DocumentName", "DN", "Invoice");
+            context.SetValue("UserName", "UN", user);
+            context.SetValue("TotalPages", "TP", 2);
+            context.SetValue("_stream", new MemoryStream(Encoding.ASCII.GetBytes(data)));
+            return context;
+        }
+
+        [Fact]
+        public void StandardVirtualPrinterRunsAJobPrintedToItsPrinter()
+        {
+            var portNumber = ConfigurationTests.FreePort();
+            var portName = "com.printdistributor.port_" + portNumber;
+            new TcpipPortCreator { PortName = portName, PortNumber = portNumber }.Do();
+            new PrinterCreator { PrinterName = "Accounts", PrinterDriver = "Microsoft PS Class Driver", PortName = portName }.Do();
+            var output = Path.Combine(TestData.Directory, "standard");
+            var queue = new StandardQueue { PortName = portName, PortNumber = portNumber, Children = { new WriteFile { Destination = Path.Combine(output, "?? DocumentName ??-?? UserName ??-?? TotalPages ??.prn") } } };
+            var configuration = new Configuration { VirtualPrinters = { queue } };
+            Assert.Equal(new[] { "Accounts" }, queue.PrinterNames);
+
+            configuration.StartAll(new SemaphoreSlim(1));
+            try
+            {
+                var file = Path.Combine(TestData.Directory, "job.ps");
+                File.WriteAllText(file, "%!PS-Adobe-3.0 accounts job");
+                SpoolTool("print", "Accounts", file, "-d", "Quarterly", "-u", "bob", "-p", "3");
+                var written = ConfigurationTests.WaitForFile(output);
+                Assert.Equal("Quarterly-bob-3.prn", Path.GetFileName(written));
+                Assert.Equal("%!PS-Adobe-3.0 accounts job", File.ReadAllText(written));
+            }
+            finally
+            {
+                configuration.StopAll();
+            }
+
+            ((IQueue)queue).Delete();
+            Assert.Empty(queue.PrinterNames);
+            Assert.DoesNotContain(SafePrinter.EnumPorts(), port => port.Name == portName);
+        }
+
+        [Fact]
+        public void ReprintPrintsToAWindowsPrinterAsTheJobsUser()
+        {
+            SpoolTool("add-printer", "Office");
+            new Reprint { PrinterName = "Office" }.Run(Job("reprinted data"));
+
+            var job = SpoolTool("jobs", "Office").Split('\n').Last(line => line.Contains("document=Invoice"));
+            Assert.Contains("user=carol", job);
+            Assert.Contains("pages=2", job);
+            var data = job.Substring(job.IndexOf("data=", StringComparison.Ordinal) + 5).Trim();
+            Assert.Equal("reprinted data", File.ReadAllText(data));
+        }
+
+        [Fact]
+        public void PausedOrBusyPrintersLeaveThePool()
+        {
+            SpoolTool("add-printer", "Left");
+            SpoolTool("add-printer", "Right");
+            var left = new Reprint { PrinterName = "Left" };
+            var right = new Reprint { PrinterName = "Right" };
+            Assert.True(left.GetStatus(null).Available);
+
+            SpoolTool("pause", "Left");
+            Assert.False(left.GetStatus(null).Available);
+            var failover = new Failover { Children = { left, right } };
+            var context = Job("failover");
+            failover.Run(context);
+            Assert.Equal("Right", context.GetValue("LastPrinter"));
+
+            Assert.True(left.HasJobs() == false);
+            new Reprint { PrinterName = "Left", SpoolPausedJob = true }.Run(Job("held"));
+            SpoolTool("resume", "Left");
+            Assert.True(left.HasJobs());
+            var balancer = new LoadBalancing { Children = { left, right } };
+            var balanced = Job("balanced");
+            balancer.Run(balanced);
+            Assert.Equal("Right", balanced.GetValue("LastPrinter"));
+        }
+
+        [Fact]
+        public void NoPrintingJobGivesNoContext()
+        {
+            SpoolTool("add-printer", "Idle");
+            Assert.Null(Jobs.GetContextFromJobInformation(new[] { "Idle" }, new MemoryStream()));
+            Assert.Contains("Idle", new PrinterTypeConverter().GetStandardValues(null).Cast<string>());
+            Assert.Contains("Idle", CachingLocalPrintServer.GetPrinters().Select(p => p.pPrinterName));
+            Assert.Equal("LPT1:", new PrinterMapping("Idle").PortNames.Single());
+        }
+    }
+}
