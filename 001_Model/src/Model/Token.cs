@@ -11,7 +11,7 @@ namespace Model
             Value = value;
             Line = line;
             Column = column;
-            Start = start;
+            Position = start;
             Length = length;
         }
 
@@ -19,7 +19,7 @@ namespace Model
         public dynamic Value { get; }
         public int Line { get; }
         public int Column { get; }
-        public int Start { get; }
+        public int Position { get; }
         public int Length { get; }
     }
 }

@@ -22,7 +22,7 @@ public class ForegroundServiceControl : IServiceStatus, IServiceControl
 
     private static IEnumerable<Process> GetProcesses() => Process.GetProcessesByName("PrintDistributorForegroundService");
 
-    public void WaitForStopped(int timeout)
+    public void WaitForStopped(int timeout = 60000)
     {
         Task.WaitAll(GetProcesses().Select(p =>
             Task.Factory.StartNew(() => { p.WaitForExit(timeout); })).ToArray(), timeout);

@@ -13,12 +13,12 @@ namespace Model
     public class Options : PersistentObject
     {
         [Category("Actions")]
-        [Description("Actions run before the actions of every virtual printer.")]
+        [DisplayName("Before"), Description("Actions run before the actions of every virtual printer.")]
         [Editor("Manager.TypeEditors.ActionListTypeEditor, Manager", typeof(System.Drawing.Design.UITypeEditor))]
         public ActionGroup Before { get; set; } = new ActionGroup { Title = "Before" };
 
         [Category("Actions")]
-        [Description("Actions run after the actions of every virtual printer.")]
+        [DisplayName("After"), Description("Actions run after the actions of every virtual printer.")]
         [Editor("Manager.TypeEditors.ActionListTypeEditor, Manager", typeof(System.Drawing.Design.UITypeEditor))]
         public ActionGroup After { get; set; } = new ActionGroup { Title = "After" };
 

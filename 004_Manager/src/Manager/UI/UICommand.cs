@@ -445,7 +445,7 @@ namespace Manager.UI
                     var p2         = Marshal.AllocHGlobal(outputsize);
                     try
                     {
-                        printer.XcvData("GetConfigInfo", p1, (uint) size, p2, (uint) outputsize, ref needed);
+                        printer.XcvData("GetConfigInfo", p1, (uint) size, p2, (uint) outputsize, out needed);
                         var outputstruct = Marshal.PtrToStructure<PORT_DATA_1>(p2);
                         if (num != outputstruct.dwPortNumber.ToString())
                         {

@@ -31,7 +31,7 @@ namespace Model.ServiceStatus {
             }
         }
 
-        public void WaitForStopped(int timeout) {
+        public void WaitForStopped(int timeout = 60000) {
             GetServiceProcess()
                 ?.WaitForExit(timeout);
         }

@@ -44,7 +44,7 @@ namespace Manager.TypeEditors.RulesEditor
             var textBox = new System.Windows.Forms.TextBox();
             
             var variableComboBox = CreateVariableComboBox();
-            var rulesComboBox = CreateRulesComboBox(Rule.GetVariableType(Rule.VariableNames.LocalIPAddress));
+            var rulesComboBox = CreateRulesComboBox(Rule.GetVariableType(Rule.VariableNames.DocumentName));
 
             panel.Height = textBox.Height*2;
             
@@ -65,8 +65,8 @@ namespace Manager.TypeEditors.RulesEditor
 
                 FillRulesComboBox(rulesComboBox, variableType);
 
-                rulesComboBox.Visible = variableComboBox.SelectedIndex != (int)Rule.VariableNames.EventLogEntryExists;
-                textBox.Visible = variableComboBox.SelectedIndex != (int)Rule.VariableNames.IsAdministrator;
+                rulesComboBox.Visible = variableComboBox.SelectedIndex != (int)Rule.VariableNames.VBScript;
+                textBox.Visible = variableComboBox.SelectedIndex != (int)Rule.VariableNames.Color;
 
                 SetControlPositions();
             };
@@ -146,22 +146,22 @@ namespace Manager.TypeEditors.RulesEditor
                     {
                         Model.RulesEngine.Rule.Conditions.Contains,
                         Model.RulesEngine.Rule.Conditions.DoesNotContain,
-                        Model.RulesEngine.Rule.Conditions.Model,
-                        Model.RulesEngine.Rule.Conditions.DoesNotModel,
-                        Model.RulesEngine.Rule.Conditions.EqualsTo,
-                        Model.RulesEngine.Rule.Conditions.NotEqualsTo,
+                        Model.RulesEngine.Rule.Conditions.StartsWith,
+                        Model.RulesEngine.Rule.Conditions.EndsWith,
+                        Model.RulesEngine.Rule.Conditions.Equals,
+                        Model.RulesEngine.Rule.Conditions.DoesNotEqual,
                     });
                     break;
 
-                case Rule.VariableTypes.Int32:
+                case Rule.VariableTypes.Number:
                     rulesComboBox.Items.AddRange(new object[]
                     {
-                        Model.RulesEngine.Rule.Conditions.BiggerThan,
-                        Model.RulesEngine.Rule.Conditions.SmallerThan,
-                        Model.RulesEngine.Rule.Conditions.EqualsTo,
-                        Model.RulesEngine.Rule.Conditions.NotEqualsTo,
-                        Model.RulesEngine.Rule.Conditions.BiggerThanOrEqualTo,
-                        Model.RulesEngine.Rule.Conditions.SmallerThanOrEqualTo,
+                        Model.RulesEngine.Rule.Conditions.GreaterThan,
+                        Model.RulesEngine.Rule.Conditions.LessThan,
+                        Model.RulesEngine.Rule.Conditions.Equals,
+                        Model.RulesEngine.Rule.Conditions.DoesNotEqual,
+                        Model.RulesEngine.Rule.Conditions.GreaterThanOrEqual,
+                        Model.RulesEngine.Rule.Conditions.LessThanOrEqual,
                     });
                     break;
 
