@@ -138,7 +138,8 @@ static int add_printer(const char *name, const char *driver)
     printer_t *printers;
     port_t *ports;
     int count = printers_load(&printers), exists = printer_find(printers, count, name) >= 0;
-    free(ports_load(&ports) >= 0 ? ports : NULL);
+    ports_load(&ports); /* on first use this seeds the local ports, LPT1: among them */
+    free(ports);
     if (!exists) {
         printers = realloc(printers, (count + 1) * sizeof(printer_t));
         memset(&printers[count], 0, sizeof(printer_t));
