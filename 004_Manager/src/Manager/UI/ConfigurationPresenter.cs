@@ -200,17 +200,22 @@ namespace Manager.UI
 
         private void OnDragOver(object sender, DragEventArgs e)
         {
-            var source = e.Data.GetData(typeof(TreeNode)) as TreeNode;
-            var target = _form.treeView.GetNodeAt(_form.treeView.PointToClient(new System.Drawing.Point(e.X, e.Y)));
+            var (source, target) = DraggedNodes(e);
             e.Effect = CanMove(source, target) ? DragDropEffects.Move : DragDropEffects.None;
         }
 
         private void OnDragDrop(object sender, DragEventArgs e)
         {
-            var source = e.Data.GetData(typeof(TreeNode)) as TreeNode;
-            var target = _form.treeView.GetNodeAt(_form.treeView.PointToClient(new System.Drawing.Point(e.X, e.Y)));
+            var (source, target) = DraggedNodes(e);
             if (CanMove(source, target))
                 _undoManager.Do(new ObjectSelectionUndoableAction(new MoveUndoableAction(source, target), _form.treeView, source));
+        }
+
+        /// <summary>The node being dragged and the node under the pointer.</summary>
+        private (TreeNode, TreeNode) DraggedNodes(DragEventArgs e)
+        {
+            var target = _form.treeView.GetNodeAt(_form.treeView.PointToClient(new System.Drawing.Point(e.X, e.Y)));
+            return (e.Data.GetData(typeof(TreeNode)) as TreeNode, target);
         }
 
         /// <summary>Whether a node may be dropped before the target: into a parent that takes it, not into itself.</summary>

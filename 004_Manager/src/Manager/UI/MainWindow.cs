@@ -60,10 +60,10 @@ namespace Manager.UI
             Controls.AddRange(new Control[] { split, toolStrip, menu, status });
             MainMenuStrip = menu;
 
-            _timer.Tick += (s, e) => Refresh(false);
+            _timer.Tick += (s, e) => RefreshStatus();
             Shown += (s, e) =>
             {
-                Refresh(true);
+                RefreshStatus();
                 _timer.Start();
                 new Thread(UICommand.DeleteOrphansThread) { IsBackground = true, Name = "Delete orphans" }.Start(this);
             };
@@ -72,7 +72,7 @@ namespace Manager.UI
 
         public LogRichTextBox LogTextBox { get; } = new LogRichTextBox { Dock = DockStyle.Fill, ReadOnly = true };
 
-        private void Refresh(bool printers)
+        private void RefreshStatus()
         {
             var serviceStatus = ServiceStatusManagerFactory.GetServiceStatusManager();
             _serviceStatus.Text = $"{serviceStatus.GetServiceName()} service {(serviceStatus.IsRunning() ? "running" : "stopped")}";
