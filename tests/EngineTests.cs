@@ -2,6 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading.Tasks;
 using Model;
 using Model.Actions;
 using Model.Actions.Algorithms;
@@ -200,6 +204,40 @@ namespace Tests
 
             Assert.Equal(2, probes[0].Ran.Count);
             Assert.Single(probes[1].Ran);
+        }
+
+        [Fact]
+        public void DirectReprintSendsTheJobsNameAndUserOverLpr()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var received = Task.Run(() =>
+            {
+                using (var client = listener.AcceptTcpClient())
+                using (var data = new MemoryStream())
+                {
+                    client.GetStream().Write(new byte[4], 0, 4); // accepts each of the four steps
+                    client.GetStream().CopyTo(data);
+                    return Encoding.ASCII.GetString(data.ToArray());
+                }
+            });
+            var job = Job("Quarterly Sales", "dave");
+            job.SetValue("_stream", new MemoryStream(Encoding.ASCII.GetBytes("lpr data")));
+            new DirectReprint { Mode = DirectReprint.PrintMode.LPR, Host = "localhost", Port = ((IPEndPoint)listener.LocalEndpoint).Port, PrinterName = "queue" }.Run(job);
+            listener.Stop();
+
+            Assert.Contains("\nPdave\n", received.Result);
+            Assert.Contains("\nNQuarterly Sales\n", received.Result);
+            Assert.EndsWith("lpr data\0", received.Result);
+        }
+
+        [Fact]
+        public void RunProgramPipesAllItsOutputToAVariable()
+        {
+            var job = Job();
+            job.SetValue("_stream", new MemoryStream());
+            new RunProgram { Program = "/usr/bin/seq", Parameters = "1 200000", PipeStdOutTo = PipeStdOut.Variable, VariableName = "Numbers" }.Run(job);
+            Assert.Equal(string.Concat(Enumerable.Range(1, 200000)), job.GetValue("Numbers"));
         }
     }
 }

@@ -28,7 +28,7 @@ namespace Tests
             var context = new Context();
             context.SetValue("Copies", 3);
 
-            Assert.Equal("n=6", Template.Merge(context, "n=?% PowerShell('$JobInfo.Copies * 2') %?"));
+            Assert.Equal("n=6 copies", Template.Merge(context, "n=?% PowerShell('$JobInfo.Copies * 2') %? copies"));
             Assert.True(new Rule { VariableName = Rule.VariableNames.PowerShell, Condition = Rule.Conditions.IsTrue, Value = "$JobInfo.Copies -eq 3" }.Test(context));
             Assert.Throws<System.ApplicationException>(() => new Rule { VariableName = Rule.VariableNames.PowerShell, Condition = Rule.Conditions.IsTrue, Value = "'text'" }.Test(context));
         }

@@ -8,6 +8,7 @@ using Model;
 using Model.Actions;
 using Model.Queues;
 using Model.Transactions;
+using Model.Triggers;
 using Xunit;
 
 namespace Tests
@@ -45,7 +46,8 @@ namespace Tests
             new TcpipPortCreator { PortName = portName, PortNumber = portNumber }.Do();
             new PrinterCreator { PrinterName = "Accounts", PrinterDriver = "Microsoft PS Class Driver", PortName = portName }.Do();
             var output = Path.Combine(TestData.Directory, "standard");
-            var queue = new StandardQueue { PortName = portName, PortNumber = portNumber, Children = { new WriteFile { Destination = Path.Combine(output, "?? DocumentName ??-?? UserName ??-?? TotalPages ??.prn") } } };
+            var queue = new StandardQueue { PortName = portName, PortNumber = portNumber, Children = { new Accumulate { Children = { new FileSizeTrigger { Size = 20 }, new ActionGroup { Children = {
+                new WriteFile { Destination = Path.Combine(output, "?? DocumentName ??-?? UserName ??-?? TotalPages ??.prn") } } } } } } };
             var configuration = new Configuration { VirtualPrinters = { queue } };
             Assert.Equal(new[] { "Accounts" }, queue.PrinterNames);
 
@@ -72,10 +74,10 @@ namespace Tests
         [Fact]
         public void ReprintPrintsToAWindowsPrinterAsTheJobsUser()
         {
-            SpoolTool("add-printer", "Office");
-            new Reprint { PrinterName = "Office" }.Run(Job("reprinted data"));
+            SpoolTool("add-printer", "carol-Office");
+            new Reprint { PrinterName = "?? UserName ??-Office" }.Run(Job("reprinted data"));
 
-            var job = SpoolTool("jobs", "Office").Split('\n').Last(line => line.Contains("document=Invoice"));
+            var job = SpoolTool("jobs", "carol-Office").Split('\n').Last(line => line.Contains("document=Invoice"));
             Assert.Contains("user=carol", job);
             Assert.Contains("pages=2", job);
             var data = job.Substring(job.IndexOf("data=", StringComparison.Ordinal) + 5).Trim();
@@ -106,6 +108,21 @@ namespace Tests
             var balanced = Job("balanced");
             balancer.Run(balanced);
             Assert.Equal("Right", balanced.GetValue("LastPrinter"));
+        }
+
+        [Fact]
+        public void GhostscriptReprintPrintsAPostScriptJobToAPrinter()
+        {
+            SpoolTool("add-printer", "Plotter");
+            var file = Path.Combine(TestData.Directory, "page.ps");
+            File.WriteAllText(file, "%!PS\n/Helvetica findfont 20 scalefont setfont 72 720 moveto (Hello) show showpage\n");
+            var job = Job(File.ReadAllText(file));
+            job.SetValue("PrintFilePath", "PF", file);
+            new Options { GhostscriptPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "gs") }.FillContext(job);
+
+            new GhostScriptReprint { PrinterName = "Plotter" }.Run(job);
+            var data = SpoolTool("jobs", "Plotter").Split(new[] { "data=" }, StringSplitOptions.None).Last().Trim();
+            Assert.StartsWith("%!PS-Adobe", File.ReadAllText(data));
         }
 
         [Fact]

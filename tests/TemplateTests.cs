@@ -26,6 +26,7 @@ namespace Tests
         [InlineData("?% if DocumentName | trim == 'x' %?yes?% else %?no?% endif %?", "no")]
         [InlineData("?% for p in Pages %?[?? p ??]?% endfor %?", "[1][2][3]")]
         [InlineData("a ?# a comment #?b", "a b")]
+        [InlineData("[?? NoSuchVariable ??]", "[]")]
         public void MergesVariablesFiltersAndTags(string template, string expected)
         {
             Assert.Equal(expected, Template.Merge(JobContext(), template));

@@ -121,7 +121,7 @@ namespace Model.Actions
             {
                 PRINTER_DEFAULTS defaults = new PRINTER_DEFAULTS();
                 defaults.DesiredPrinterAccess = PRINTER_ACCESS_MASK.PRINTER_ALL_ACCESS;
-                using (SafePrinter sp = SafePrinter.OpenPrinter(_printerName, ref defaults))
+                using (SafePrinter sp = SafePrinter.OpenPrinter(e.PrinterName, ref defaults))
                 {
                     JOB_INFO_1 job = sp.GetJob<JOB_INFO_1>(e.Id);
                     job.pUserName = user;

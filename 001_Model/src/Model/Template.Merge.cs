@@ -19,7 +19,7 @@ namespace Model
             return result.ToString();
         }
 
-        private dynamic ResolveVariable(Context context, ParseTreeNode variableNode)
+        private object ResolveVariable(Context context, ParseTreeNode variableNode)
         {
             var value = context.GetValue((string)variableNode.Value);
             foreach (var filter in variableNode.Children)

@@ -70,7 +70,6 @@ namespace Model
                         Match(TokenType.String);
                         Match(TokenType.CloseBracket);
                         _resultStack.Peek().Children.Add(node);
-                        _resultStack.Push(node);
                     }
                     break;
                 case "for":

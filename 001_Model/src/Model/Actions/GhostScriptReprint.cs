@@ -84,7 +84,7 @@ namespace Model.Actions
                 if (diagnostics)
                     Logger.LogInfo("[Ghostscript] " + output.Result + error.Result, scope);
                 if (process.ExitCode != 0)
-                    throw new ApplicationException("Ghostscript Reprint failed: " + error.Result);
+                    throw new ApplicationException("Ghostscript Reprint failed: " + output.Result + error.Result);
             }
             Logger.LogInfo("Printed with Ghostscript to " + printer, scope);
         }

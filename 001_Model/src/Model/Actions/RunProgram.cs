@@ -170,6 +170,7 @@ namespace Model.Actions
                 {
                     Logger.LogError("RunProgram has timed out waiting for process to exit", context);
                 }
+                else process.WaitForExit();
 
                 context.SetValue("ExitCode", Timeout > 0 && process.HasExited ? process.ExitCode : 0);
 

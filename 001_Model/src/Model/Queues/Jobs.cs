@@ -48,7 +48,7 @@ namespace Model.Queues
             context.SetValue("NotifyName", "NN", job.pNotifyName ?? "");
             context.SetValue("Priority", "PR", (int)job.Priority);
             context.SetValue("TotalPages", "TP", (int)job.TotalPages);
-            context.SetValue("Size", "SI", (int)job.Size);
+            context.SetValue("Size", "SI", (long)job.Size);
             context.SetValue("Copies", (int)(devMode?.dmCopies ?? 1));
             context.SetValue("Orientation", "OR", (int)(devMode?.dmOrientation ?? 1));
             context.SetValue("PaperSize", "PS", (int)(devMode?.dmPaperSize ?? 0));

@@ -240,11 +240,11 @@ namespace Model.Actions
                 }
 
                 string nr = GetNextJobNumber().ToString("D3");
-                string documentName = context.GetValue("document") as string ?? "Print Distributor Reprint";
+                string documentName = context.GetValue("DocumentName") as string ?? "Print Distributor Reprint";
 
                 // Send Control Header
                 string fileContents = "H" + Host + "\n";
-                fileContents += "P" + context.GetValue("Owner") + "\n";
+                fileContents += "P" + context.GetValue("UserName") + "\n";
                 fileContents += "odfA" + nr + Host + "\n";
                 fileContents += "UdfA" + nr + Host + "\n";
                 fileContents += "N" + documentName + "\n";
