@@ -112,6 +112,29 @@ namespace Tests
         }
 
         [Fact]
+        public void RenameRefusesTheNameOfAnotherPrinter()
+        {
+            SpoolerTests.SpoolTool("add-printer", "Reception");
+            var presenter = new RenamePrinterPresenter("Lobby");
+            var refused = false;
+            var timer = new Timer { Interval = 200 };
+            timer.Tick += (sender, args) =>
+            {
+                timer.Stop();
+                var form = Application.OpenForms.Cast<Form>().Last();
+                var textBox = form.Controls[0].Controls.OfType<TextBox>().Single();
+                textBox.Text = "RECEPTION";
+                refused = !form.ValidateChildren();
+                textBox.Text = "Lobby West";
+                ((Button)form.AcceptButton).PerformClick();
+            };
+            timer.Start();
+
+            Assert.True(presenter.ShowDialog(null));
+            Assert.True(refused);
+        }
+
+        [Fact]
         public void FactoriesFindTheClassesForEachType()
         {
             Assert.Equal(new[] { typeof(DirectPrinterQueue), typeof(NamedPipeQueue), typeof(StandardQueue) },

@@ -16,7 +16,7 @@ namespace Tests
     [Collection("Spooler")]
     public class SpoolerTests
     {
-        private static string SpoolTool(params string[] args)
+        internal static string SpoolTool(params string[] args)
         {
             var startInfo = new ProcessStartInfo(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "spooltool"),
                 string.Join(" ", args.Select(a => "\"" + a + "\""))) { UseShellExecute = false, RedirectStandardOutput = true };
@@ -38,16 +38,22 @@ namespace Tests
             return context;
         }
 
-        [Fact]
-        public void StandardVirtualPrinterRunsAJobPrintedToItsPrinter()
+        private static StandardQueue StandardPrinter(string name)
         {
             var portNumber = ConfigurationTests.FreePort();
             var portName = "com.printdistributor.port_" + portNumber;
             new TcpipPortCreator { PortName = portName, PortNumber = portNumber }.Do();
-            new PrinterCreator { PrinterName = "Accounts", PrinterDriver = "Microsoft PS Class Driver", PortName = portName }.Do();
+            new PrinterCreator { PrinterName = name, PrinterDriver = "Microsoft PS Class Driver", PortName = portName }.Do();
+            return new StandardQueue { PortName = portName, PortNumber = portNumber };
+        }
+
+        [Fact]
+        public void StandardVirtualPrinterRunsAJobPrintedToItsPrinter()
+        {
             var output = Path.Combine(TestData.Directory, "standard");
-            var queue = new StandardQueue { PortName = portName, PortNumber = portNumber, Children = { new Accumulate { Children = { new FileSizeTrigger { Size = 20 }, new ActionGroup { Children = {
-                new WriteFile { Destination = Path.Combine(output, "?? DocumentName ??-?? UserName ??-?? TotalPages ??.prn") } } } } } } };
+            var queue = StandardPrinter("Accounts");
+            queue.Children.Add(new Accumulate { Children = { new FileSizeTrigger { Size = 20 }, new ActionGroup { Children = {
+                new WriteFile { Destination = Path.Combine(output, "?? DocumentName ??-?? UserName ??-?? TotalPages ??.prn") } } } } });
             var configuration = new Configuration { VirtualPrinters = { queue } };
             Assert.Equal(new[] { "Accounts" }, queue.PrinterNames);
 
@@ -68,7 +74,22 @@ namespace Tests
 
             ((IQueue)queue).Delete();
             Assert.Empty(queue.PrinterNames);
-            Assert.DoesNotContain(SafePrinter.EnumPorts(), port => port.Name == portName);
+            Assert.DoesNotContain(SafePrinter.EnumPorts(), port => port.Name == queue.PortName);
+        }
+
+        [Fact]
+        public void RestoreBringsBackTheBackedUpStandardPrinter()
+        {
+            var queue = StandardPrinter("Payroll");
+            var backup = Path.Combine(TestData.Directory, "backup.zip");
+            BackupHelper.Backup(backup, new Configuration { VirtualPrinters = { queue } }, false);
+            ((IQueue)queue).Delete();
+
+            var restored = BackupHelper.Restore(backup, new Configuration(), new Manager.UI.SelectAlternateDriverFormPresenter(null));
+
+            Assert.Contains($"Payroll\tport={queue.PortName}\tdriver=Microsoft PS Class Driver", SpoolTool("printers"));
+            Assert.Contains(queue.PortName, SpoolTool("ports"));
+            Assert.Equal(new[] { "Payroll" }, ((StandardQueue)restored.VirtualPrinters.Single()).PrinterNames);
         }
 
         [Fact]

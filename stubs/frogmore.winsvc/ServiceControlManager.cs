@@ -139,8 +139,11 @@ namespace frogmore.winsvc
             public void Control(SERVICE_CONTROL control)
             {
                 var record = Find(Records());
-                if (control == SERVICE_CONTROL.STOP && IsAlive(record.ProcessId))
-                    Process.Start("kill", "-TERM " + record.ProcessId).WaitForExit();
+                if (control != SERVICE_CONTROL.STOP || !IsAlive(record.ProcessId))
+                    return;
+                Process.Start("kill", "-TERM " + record.ProcessId).WaitForExit();
+                while (IsAlive(record.ProcessId))
+                    System.Threading.Thread.Sleep(100);
             }
 
             public SERVICE_STATUS QueryStatus()

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
-using System.Drawing.Printing;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -110,8 +109,8 @@ namespace Model
         private static void BackupPrinterMappings(ZipArchive archive)
         {
             var mappings =
-                PrinterSettings.InstalledPrinters.Cast<string>()
-                    .Select(name => new PrinterMapping(name))
+                CachingLocalPrintServer.GetPrinters()
+                    .Select(printer => new PrinterMapping(printer.pPrinterName))
                     .Where(HasPDPort)
                     .ToList();
             using (var stream = archive.CreateEntry(MappingsFileName).Open())

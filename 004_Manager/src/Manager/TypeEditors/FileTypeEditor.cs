@@ -22,7 +22,7 @@ namespace Manager.TypeEditors
                 DefaultExt = "exe",
                 FileName = Path.GetFileName(path),
                 InitialDirectory = string.IsNullOrWhiteSpace(path)
-                    ? Path.GetPathRoot(Environment.SystemDirectory)
+                    ? Path.GetPathRoot(Environment.SystemDirectory + Path.DirectorySeparatorChar)
                     : Path.GetDirectoryName(path)
             };
             if (context?.PropertyDescriptor != null)

@@ -1,7 +1,7 @@
 using System.ComponentModel;
-using System.Drawing.Printing;
 using System.Linq;
 using System.Windows.Forms;
+using Model;
 
 namespace Manager.UI
 {
@@ -67,7 +67,7 @@ namespace Manager.UI
                 _errorProvider.SetError(_textBox, "A printer name cannot contain the characters '\\' or ','.");
             }
 
-            string[] printerList = PrinterSettings.InstalledPrinters.OfType<string>().Select(name => name.ToLowerInvariant()).Except(new[] { _originalPrinterName.ToLowerInvariant() }).ToArray();
+            string[] printerList = CachingLocalPrintServer.GetPrinters().Select(printer => printer.pPrinterName.ToLowerInvariant()).Except(new[] { _originalPrinterName.ToLowerInvariant() }).ToArray();
             if (printerList.Any(pn => pn == PrinterName.Trim().ToLowerInvariant()))
             {
                 e.Cancel = true;
