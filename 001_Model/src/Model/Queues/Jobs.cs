@@ -57,6 +57,14 @@ namespace Model.Queues
             context.SetValue("PaperSource", (int)(devMode?.dmDefaultSource ?? 0));
             context.SetValue("Color", devMode?.dmColor == DMCOLOR_COLOR);
             context.SetValue("Duplex", devMode.HasValue && devMode.Value.dmDuplex > DMDUP_SIMPLEX);
+            SetPrintDate(context, date);
+            context.SetValue("_stream", stream);
+            return context;
+        }
+
+        /// <summary>Sets PrintDate and its parts, as a job's context holds them.</summary>
+        public static void SetPrintDate(Context context, System.DateTime date)
+        {
             context.SetValue("PrintDate", date);
             context.SetValue("YE", date.Year);
             context.SetValue("MO", date.ToString("MM"));
@@ -65,8 +73,6 @@ namespace Model.Queues
             context.SetValue("MI", date.ToString("mm"));
             context.SetValue("SE", date.ToString("ss"));
             context.SetValue("WD", date.DayOfWeek - System.DayOfWeek.Sunday);
-            context.SetValue("_stream", stream);
-            return context;
         }
     }
 }

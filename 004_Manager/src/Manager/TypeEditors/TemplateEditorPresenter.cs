@@ -5,6 +5,7 @@ using System.Linq;
 using System.Windows.Forms;
 using Model;
 using Model.Attributes;
+using Model.Queues;
 using ScintillaNET;
 
 namespace Manager.TypeEditors
@@ -130,15 +131,7 @@ namespace Manager.TypeEditors
             context.SetValue("PaperSize", 4);
             context.SetValue("Color", true);
             context.SetValue("Duplex", true);
-            var date = DateTime.Now;
-            context.SetValue("PrintDate", date);
-            context.SetValue("YE", date.Year);
-            context.SetValue("MO", date.ToString("MM"));
-            context.SetValue("DA", date.ToString("dd"));
-            context.SetValue("HO", date.ToString("HH"));
-            context.SetValue("MI", date.ToString("mm"));
-            context.SetValue("SE", date.ToString("ss"));
-            context.SetValue("WD", date.DayOfWeek - DayOfWeek.Sunday);
+            Jobs.SetPrintDate(context, DateTime.Now);
             context.SetValue("now", DateTime.Now);
             try
             {
