@@ -1,4 +1,5 @@
 using System;
+using System.ComponentModel;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -49,7 +50,7 @@ namespace Tests
             var actions = ((IParent)loaded.VirtualPrinters[0]).Children;
             Assert.Equal(EveryAction().Select(a => a.GetType()), actions.Select(a => a.GetType()));
             Assert.Equal("secret", actions.OfType<RunAs>().Single().Password.Password);
-            Assert.Equal("smtp-secret", loaded.Options.SMTPPassword.Password);
+            Assert.Equal("smtp-secret", TypeDescriptor.GetProperties(loaded.Options)["SMTPPassword"].Converter.ConvertToString(loaded.Options.SMTPPassword));
             Assert.Equal(5, ((TriggerList)((Accumulate)actions[0]).Children[0]).Children.Count);
             Assert.Equal(actions.Select(a => a.GetType()), actions.Select(a => a.DeepClone().GetType()));
         }
@@ -74,7 +75,7 @@ namespace Tests
                 <Before><ActionList><Label>b</Label><Actions /></ActionList></Before>
                 <Port><ActionList><Label>Office</Label><Actions>
                   <WriteFileOut><Path>c:\out\?DocumentName?.prn</Path><Append>true</Append></WriteFileOut>
-                  <SendMail><To>a@b</To><From>c@d</From><Subject>?DocumentName?</Subject><Body>b</Body><Server>mail</Server><Port>2525</Port><UseNameAndPassword>false</UseNameAndPassword></SendMail>
+                  <SendMail><To>a@b</To><From>c@d</From><Subject>?DocumentName?</Subject><Server>mail</Server><Port>2525</Port><UseNameAndPassword>false</UseNameAndPassword></SendMail>
                   <Accumulate><UID>6d1f1f62-1b4e-4a0e-9d59-7e5a1f2b7c11</UID><Actions /><FileSizeTriggerEnabled>true</FileSizeTriggerEnabled><FileSizeUnit>0</FileSizeUnit><FileSize>7</FileSize>
                     <TimeoutTriggerEnabled>false</TimeoutTriggerEnabled><SearchTriggerEnabled>true</SearchTriggerEnabled><SearchType>0</SearchType><SearchTriggerText>end</SearchTriggerText></Accumulate>
                 </Actions></ActionList></Port></Ports></Settings>");
@@ -86,6 +87,7 @@ namespace Tests
             var write = Assert.IsType<WriteFile>(queue.Children[0]);
             Assert.Equal(@"c:\out\??DocumentName??.prn", write.Destination);
             Assert.Equal(WriteFile.WriteMode.Append, write.Mode);
+            Assert.Null(Assert.IsType<SendMail>(queue.Children[1]).Body);
             Assert.Equal("mail", configuration.Options.SMTPHost);
             Assert.Equal(2525, configuration.Options.SMTPPort);
             var triggers = ((TriggerList)((Accumulate)queue.Children[2]).Children[0]).Children;

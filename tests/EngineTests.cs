@@ -232,12 +232,28 @@ namespace Tests
         }
 
         [Fact]
-        public void RunProgramPipesAllItsOutputToAVariable()
+        public void RunProgramPipesThePrintFileAndAllItsOutput()
         {
             var job = Job();
             job.SetValue("_stream", new MemoryStream());
-            new RunProgram { Program = "/usr/bin/seq", Parameters = "1 200000", PipeStdOutTo = PipeStdOut.Variable, VariableName = "Numbers" }.Run(job);
-            Assert.Equal(string.Concat(Enumerable.Range(1, 200000)), job.GetValue("Numbers"));
+            new RunProgram { Program = "/bin/sh", Parameters = "-c \"seq 1 200000; exit 3\"", Timeout = 0, PipeStdOutTo = PipeStdOut.Variable, VariableName = "Numbers" }.Run(job);
+            Assert.Equal(string.Join(Environment.NewLine, Enumerable.Range(1, 200000)), job.GetValue("Numbers"));
+            Assert.Equal(3, job.GetValue("ExitCode"));
+
+            var printFile = new MemoryStream();
+            printFile.Write(Encoding.ASCII.GetBytes(new string('x', 1 << 20)), 0, 1 << 20);
+            job.SetValue("_stream", printFile);
+            var run = Task.Run(() => new RunProgram { Program = "/usr/bin/tr", Parameters = "x y", PipePFToStdin = true, PipeStdOutTo = PipeStdOut.PrintFile }.Run(job));
+            Assert.True(run.Wait(30000));
+            Assert.Equal(new string('y', 1 << 20), Encoding.ASCII.GetString(printFile.ToArray()));
+        }
+
+        [Fact]
+        public void SendMailFailsWhenTheServerCannotBeReached()
+        {
+            var job = Job();
+            new Options { SMTPHost = "127.0.0.1", SMTPPort = ConfigurationTests.FreePort() }.FillContext(job);
+            Assert.Throws<System.Net.Mail.SmtpException>(() => new SendMail { To = "a@example.com", From = "b@example.com" }.Run(job));
         }
     }
 }

@@ -19,6 +19,7 @@ namespace Tests
             var port = ConfigurationTests.FreePort();
             var configuration = new Configuration();
             configuration.VirtualPrinters.Add(new DirectPrinterQueue { IPAddress = System.Net.IPAddress.Loopback, PortNumber = port, Children = { new WriteFile { Destination = destination } } });
+            File.WriteAllText(Paths.ConfigFile + ".tmp", new string(' ', 10000) + "<left from a failed save />");
             configuration.Save(false);
             return port;
         }
@@ -77,7 +78,7 @@ namespace Tests
             }
         }
 
-        private static bool IsListening(int port)
+        internal static bool IsListening(int port)
         {
             try
             {

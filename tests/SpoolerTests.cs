@@ -2,8 +2,10 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using Model;
 using Model.Actions;
 using Model.Queues;
@@ -78,11 +80,44 @@ namespace Tests
         }
 
         [Fact]
+        public void StandardVirtualPrinterListensAgainAfterAClientResetsItsConnection()
+        {
+            var portNumber = ConfigurationTests.FreePort();
+            var portName = "com.printdistributor.port_" + portNumber;
+            // the spooler sends to a port where nothing listens, so its job stays printing while the test's client takes its place
+            new TcpipPortCreator { PortName = portName, PortNumber = ConfigurationTests.FreePort() }.Do();
+            new PrinterCreator { PrinterName = "Dispatch", PrinterDriver = "Microsoft PS Class Driver", PortName = portName }.Do();
+            var configuration = new Configuration { VirtualPrinters = { new StandardQueue { PortName = portName, PortNumber = portNumber } } };
+            var file = Path.Combine(TestData.Directory, "dispatch.ps");
+            File.WriteAllText(file, "%!PS-Adobe-3.0 dispatch job");
+            using (var spooler = Process.Start(new ProcessStartInfo(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "spooltool"), $"print Dispatch \"{file}\"") { UseShellExecute = false }))
+            {
+                for (var i = 0; i < 50 && !SpoolTool("jobs", "Dispatch").Contains("status=0x10"); i++)
+                    Thread.Sleep(100);
+                configuration.StartAll(new SemaphoreSlim(1));
+                using (var client = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp))
+                {
+                    client.Connect("127.0.0.1", portNumber);
+                    client.Send(new byte[] { 1, 2, 3 });
+                    client.LingerState = new LingerOption(true, 0); // closing resets the connection
+                    Thread.Sleep(500);
+                }
+                Thread.Sleep(500);
+                var listening = ServiceTests.IsListening(portNumber);
+                var stopped = Task.Run(() => configuration.StopAll()).Wait(20000);
+                spooler.Kill();
+                Assert.True(listening);
+                Assert.True(stopped);
+            }
+        }
+
+        [Fact]
         public void RestoreBringsBackTheBackedUpStandardPrinter()
         {
             var queue = StandardPrinter("Payroll");
             var backup = Path.Combine(TestData.Directory, "backup.zip");
-            BackupHelper.Backup(backup, new Configuration { VirtualPrinters = { queue } }, false);
+            using (File.Open(Paths.ServiceLogFile, FileMode.Append, FileAccess.Write, FileShare.Read)) // as the running service holds it
+                BackupHelper.Backup(backup, new Configuration { VirtualPrinters = { queue } }, true);
             ((IQueue)queue).Delete();
 
             var restored = BackupHelper.Restore(backup, new Configuration(), new Manager.UI.SelectAlternateDriverFormPresenter(null));
@@ -144,6 +179,22 @@ namespace Tests
             new GhostScriptReprint { PrinterName = "Plotter" }.Run(job);
             var data = SpoolTool("jobs", "Plotter").Split(new[] { "data=" }, StringSplitOptions.None).Last().Trim();
             Assert.StartsWith("%!PS-Adobe", File.ReadAllText(data));
+        }
+
+        [Fact]
+        public void GhostscriptConvertsAPostScriptJobToPdf()
+        {
+            var file = Path.Combine(TestData.Directory, "pdf.ps");
+            File.WriteAllText(file, "%!PS\n/Helvetica findfont 20 scalefont setfont 72 720 moveto (Hello) show showpage\n");
+            var job = Job(File.ReadAllText(file));
+            job.SetValue("PrintFilePath", "PF", file);
+            new Options { GhostscriptPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "gs"), GhostscriptTimeoutSeconds = 0 }.FillContext(job);
+
+            var pdf = Path.Combine(TestData.Directory, "pdf", "Invoice.pdf");
+            new GhostScript { DestinationFile = Path.Combine(TestData.Directory, "pdf", "?? DocumentName ??.pdf") }.Run(job);
+            var written = File.ReadAllText(pdf);
+            Assert.StartsWith("%PDF", written);
+            Assert.EndsWith("%%EOF\n", written);
         }
 
         [Fact]

@@ -103,6 +103,6 @@ public class PasswordStringTypeConverter : TypeConverter
 
     public override object ConvertTo(ITypeDescriptorContext? context, CultureInfo? culture, object? value, Type? destinationType)
     {
-        return ((value as PasswordString)?.ToString()) ?? "";
+        return ((value as PasswordString)?.Password) ?? "";
     }
 }

@@ -90,7 +90,7 @@ namespace Model
             {
                 using (var target = archive.CreateEntry(name).Open())
                 {
-                    using (var source = File.Open(path, FileMode.Open))
+                    using (var source = File.Open(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                     {
                         source.CopyTo(target);
                     }

@@ -48,7 +48,7 @@ public class ForegroundServiceControl : IServiceStatus, IServiceControl
             wShowWindow = (uint) EShowWindowCommand.SW_SHOWNOACTIVATE
         };
         if (NativeMethods.CreateProcess(
-                null,
+                filepath,
                 filepath,
                 IntPtr.Zero,
                 IntPtr.Zero,

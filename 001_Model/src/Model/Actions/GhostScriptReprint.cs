@@ -76,7 +76,7 @@ namespace Model.Actions
                 var output = process.StandardOutput.ReadToEndAsync();
                 var error = process.StandardError.ReadToEndAsync();
                 int timeoutSeconds = scope.GetValue("_GhostscriptTimeoutSeconds");
-                if (!process.WaitForExit(timeoutSeconds < 0 ? -1 : timeoutSeconds * 1000))
+                if (!process.WaitForExit(timeoutSeconds <= 0 ? -1 : timeoutSeconds * 1000))
                 {
                     process.Kill();
                     throw new ApplicationException($"Ghostscript Reprint timed out after {timeoutSeconds} seconds.");

@@ -9,6 +9,7 @@ using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Threading.Tasks;
 using System.Xml.Serialization;
 
 namespace Model.Actions
@@ -153,11 +154,16 @@ namespace Model.Actions
                     throw new ApplicationException("No _stream object in Reprint.Run");
                 }
 
+                Task copyToStdin = null;
                 if (PipePFToStdin)
                 {
                     originalStdout.Seek(0, SeekOrigin.Begin);
-                    originalStdout.CopyTo(process.StandardInput.BaseStream);
-                    process.StandardInput.BaseStream.Close();
+                    // fed while standard output is read: a program that writes before it has read all its input would block both
+                    copyToStdin = Task.Run(() =>
+                    {
+                        originalStdout.CopyTo(process.StandardInput.BaseStream);
+                        process.StandardInput.BaseStream.Close();
+                    });
                 }
 
 
@@ -165,14 +171,15 @@ namespace Model.Actions
                 {
                     process.StandardOutput.BaseStream.CopyTo(stream);
                 }
+                copyToStdin?.GetAwaiter().GetResult();
 
-                if (!process.WaitForExit(Timeout * 1000))
+                if (!process.WaitForExit(Timeout > 0 ? Timeout * 1000 : -1))
                 {
                     Logger.LogError("RunProgram has timed out waiting for process to exit", context);
                 }
                 else process.WaitForExit();
 
-                context.SetValue("ExitCode", Timeout > 0 && process.HasExited ? process.ExitCode : 0);
+                context.SetValue("ExitCode", process.HasExited ? process.ExitCode : 0);
 
                 switch (PipeStdOutTo)
                 {
@@ -182,7 +189,7 @@ namespace Model.Actions
                         stream.CopyTo(originalStdout);
                         break;
                     case PipeStdOut.Variable:
-                        context.SetValue(VariableName, sb.ToString());
+                        context.SetValue(VariableName, sb.ToString().TrimEnd('\r', '\n'));
                         break;
                 }
 
@@ -206,7 +213,7 @@ namespace Model.Actions
             }
             else if (PipeStdOutTo == PipeStdOut.Variable)
             {
-                stringBuilder.Append(e.Data);
+                stringBuilder.AppendLine(e.Data);
             }
         }
 

@@ -155,6 +155,7 @@ namespace Model.Actions
                 {
                     Logger.LogError(e.Message, null);
                 }
+                throw;
             }
         }
 

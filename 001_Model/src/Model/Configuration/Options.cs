@@ -58,7 +58,7 @@ namespace Model
         public bool GhostscriptDiagnostics { get; set; }
 
         [XmlAttribute, AddToContext]
-        [Category("Ghostscript"), DisplayName("Timeout"), Description("Seconds to wait for Ghostscript, -1 to wait for ever, 0 not to wait."), DefaultValue(300)]
+        [Category("Ghostscript"), DisplayName("Timeout"), Description("Seconds to wait for Ghostscript, 0 or -1 to wait for ever."), DefaultValue(300)]
         public int GhostscriptTimeoutSeconds { get; set; } = 300;
 
         [XmlAttribute]

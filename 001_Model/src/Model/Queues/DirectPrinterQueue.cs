@@ -196,6 +196,12 @@ namespace Model.Queues
             catch (Exception ex)
             {
                 Logger.LogError("Exception in DirectPrinterQueue:Read: " + ex.Message);
+                var state = (ConnectionState)ar.AsyncState;
+                state.ChildSocket.Close();
+                state.HybridStream.Close();
+                var serverSocket = _socket;
+                if (serverSocket != null) serverSocket.BeginAccept(AcceptConnection, serverSocket);
+                else _stopped.Set();
             }
         }
 

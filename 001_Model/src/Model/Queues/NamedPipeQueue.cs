@@ -216,7 +216,7 @@ namespace Model.Queues
                     {
                         _stopped.Set();
                     }
-                    else
+                    else if (_stream == asyncResult.AsyncState) // the next pipe is not yet started
                     {
                         StartNewPipe();
                     }

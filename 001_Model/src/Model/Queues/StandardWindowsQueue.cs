@@ -152,9 +152,9 @@ namespace Model.Queues
 
         private void AcceptConnection(IAsyncResult ar)
         {
+            Socket childSocket = null;
             try
             {
-                Socket childSocket;
                 lock (_serverSocketLock)
                 {
                     // Complete the connection and start listening on the server socket
@@ -207,7 +207,8 @@ namespace Model.Queues
             {
                 Logger.LogError("An unexpected exception occured in AcceptConnection");
                 Logger.LogError(ex.Message);
-                _stopped.Set();
+                childSocket?.Close();
+                RestartSocket();
             }
         }
 
@@ -264,6 +265,14 @@ namespace Model.Queues
                         RestartSocket();
                     }
                 }
+            }
+            catch (SocketException ex)
+            {
+                Logger.LogError("Exception in StandardQueue:Read: " + ex.Message);
+                var state = (ConnectionState)ar.AsyncState;
+                state.ChildSocket.Close();
+                state.HybridStream.Dispose();
+                RestartSocket();
             }
             catch (Exception ex)
             {

@@ -139,9 +139,9 @@ namespace Model.VirtualPrinters
 
 		private void AcceptConnection(IAsyncResult ar)
         {
+            Socket childSocket = null;
             try
             {
-                Socket childSocket;
                 
                 lock (_serverSocketLock)
                 {
@@ -185,7 +185,8 @@ namespace Model.VirtualPrinters
             {
                 Logger.LogError("An unexpected exception occured in AcceptConnection");
                 Logger.LogError(e.Message);
-                _stopped.Set();
+                childSocket?.Close();
+                StartSocket();
             }
         }
 
@@ -219,6 +220,14 @@ namespace Model.VirtualPrinters
                     StartSocket();
                 }
 			}
+            catch (SocketException e)
+            {
+                Logger.LogError("Exception in AppDirectPort:Read: " + e.Message);
+                var state = (ConnectionState)ar.AsyncState;
+                state.ChildSocket.Close();
+                state.HybridStream.Dispose();
+                StartSocket();
+            }
             catch (Exception e)
             {
                 Logger.LogError("Exception in AppDirectPort:Read: " + e.Message);

@@ -199,7 +199,7 @@ namespace Model.VirtualPrinters
                 {
                     if (_stop.WaitOne(0)) // Does not block
                         _stopped.Set();
-                    else
+                    else if (_stream == asyncResult.AsyncState) // the next pipe is not yet started
                         StartNewPipe();
                 }
                 catch

@@ -133,7 +133,7 @@ namespace Model
         mutex.Do(() =>
         {
           string tmpFile = Paths.ConfigFile + ".tmp";
-          using (FileStream fileStream = File.OpenWrite(tmpFile))
+          using (FileStream fileStream = File.Create(tmpFile))
           {
             this.Save(fileStream);
           }

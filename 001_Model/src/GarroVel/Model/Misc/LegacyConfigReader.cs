@@ -279,7 +279,7 @@ namespace Model
 
         private static string ConvertTemplate(string value)
         {
-            return value.Replace("?", "??");
+            return value?.Replace("?", "??");
         }
 
         public static System.Collections.Generic.List<PrinterMapping> ReadMappings(XElement xml)

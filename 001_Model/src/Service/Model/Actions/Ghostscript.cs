@@ -124,7 +124,7 @@ namespace Model.Actions
 
                 // Respect timeout option
                 int ghostscriptTimeoutSeconds = (int)scope.GetValue("_GhostscriptTimeoutSeconds");
-                int ghostscriptTimeoutMilliseconds = ghostscriptTimeoutSeconds == -1 ? -1 : ghostscriptTimeoutSeconds * 1000;
+                int ghostscriptTimeoutMilliseconds = ghostscriptTimeoutSeconds <= 0 ? -1 : ghostscriptTimeoutSeconds * 1000;
                 if (!proc.WaitForExit(ghostscriptTimeoutMilliseconds) && ghostscriptTimeoutSeconds != 0)
                 {
                     Logger.LogWarning("Killing Ghostscript process after timeout");
@@ -133,7 +133,7 @@ namespace Model.Actions
                 }
 
                 // Check process exited with normal exit code
-                if (ghostscriptTimeoutSeconds != 0 && proc.ExitCode != 0)
+                if (proc.ExitCode != 0)
                 {
                     throw new ApplicationException("Ghostscript ps2pdf conversion failed.");
                 }

@@ -124,7 +124,7 @@ namespace Model.RulesEngine {
 
 		bool TestNoLog(Context context) {
 			if(VariableName == VariableNames.VBScript)
-				return TestVBScript(context, Value);
+				return TestVBScript(context, Value) == (Condition != Conditions.IsFalse);
 
 			if(VariableName == VariableNames.PowerShell)
 				return TestPowerShell(context, Value);
