@@ -30,6 +30,12 @@ namespace Tests
             }
         }
 
+        private static string Log()
+        {
+            using (var log = new StreamReader(File.Open(Paths.ServiceLogFile, FileMode.OpenOrCreate, FileAccess.Read, FileShare.ReadWrite)))
+                return log.ReadToEnd();
+        }
+
         private static Context Job(string data, string user = "carol")
         {
             var context = new Context();
@@ -100,10 +106,12 @@ namespace Tests
                     client.Connect("127.0.0.1", portNumber);
                     client.Send(new byte[] { 1, 2, 3 });
                     client.LingerState = new LingerOption(true, 0); // closing resets the connection
-                    Thread.Sleep(500);
                 }
-                Thread.Sleep(500);
-                var listening = ServiceTests.IsListening(portNumber);
+                for (var i = 0; i < 100 && !Log().Contains("Exception in StandardQueue:Read"); i++)
+                    Thread.Sleep(100);
+                var listening = false;
+                for (var i = 0; i < 50 && !listening; i++, Thread.Sleep(100))
+                    listening = ServiceTests.IsListening(portNumber);
                 var stopped = Task.Run(() => configuration.StopAll()).Wait(20000);
                 spooler.Kill();
                 Assert.True(listening);
