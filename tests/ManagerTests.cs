@@ -4,16 +4,20 @@ using System.Windows.Forms;
 using Manager;
 using Manager.Editors;
 using Manager.Initialisers;
+using Manager.TypeEditors.IntervalTypeEditor;
+using Manager.TypeEditors.RulesEditor;
 using Manager.UI;
 using Manager.UndoableActions;
 using Model;
 using Model.Actions;
 using Model.Queues;
+using Model.RulesEngine;
 using Model.Triggers;
 using Xunit;
 
 namespace Tests
 {
+    [Collection("Spooler")] // its forms and the spooler tests' driver dialog share the font engine, which is not safe across threads
     public class ManagerTests
     {
         private static (ConfigurationForm, DirectPrinterQueue) Editor(params PersistentObject[] actions)
@@ -132,6 +136,30 @@ namespace Tests
 
             Assert.True(presenter.ShowDialog(null));
             Assert.True(refused);
+        }
+
+        [Fact]
+        public void PropertyEditorsOpenOnTheValuesTheyEdit()
+        {
+            Assert.Equal(120, ((Interval)new IntervalEditorPresenter(new Interval(120, Interval.UnitOfMeasure.Seconds)).Interval).Every);
+
+            var rules = new Rules { RulesCollection = {
+                new Rule { VariableName = Rule.VariableNames.Color, Condition = Rule.Conditions.IsFalse },
+                new Rule { VariableName = Rule.VariableNames.PowerShell, Condition = Rule.Conditions.IsFalse, Value = "$true" } } };
+            var presenter = new RulesFormPresenter(rules);
+            bool[] valueShown = null;
+            var timer = new Timer { Interval = 200 };
+            timer.Tick += (sender, args) =>
+            {
+                timer.Stop();
+                var form = (RulesForm)Application.OpenForms.Cast<Form>().Last();
+                valueShown = form.rulesPanel.Controls.Cast<Control>().Select(panel => panel.Controls[2].Visible).ToArray();
+                form.Close();
+            };
+            timer.Start();
+            presenter.ShowDialog();
+
+            Assert.Equal(new[] { false, true }, valueShown);
         }
 
         [Fact]

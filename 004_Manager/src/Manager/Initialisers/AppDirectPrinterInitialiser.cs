@@ -16,7 +16,7 @@ namespace Manager.Initialisers
         public IPortCreator PortCreator = new TcpipPortCreator();
         public IPrinterCreator PrinterCreator = new PrinterCreator();
 
-        public bool Initialise(object obj, System.Windows.Forms.Form owner, string driverName, Configuration configuration)
+        public bool Initialise(object obj, System.Windows.Forms.Form owner, string driverName)
         {
             var presenter = new VirtualPrinterPresenter();
             if (presenter.ShowDialog(owner) != System.Windows.Forms.DialogResult.OK) return false;
@@ -25,7 +25,7 @@ namespace Manager.Initialisers
             if (appDirect == null) return false;
 
             appDirect.NewPrinterName = presenter.PrinterName;
-            appDirect.PortNumber = GetNextFreePort(configuration.Options.AppDirectBasePort);
+            appDirect.PortNumber = GetNextFreePort(ManagerProgram.Configuration.Options.AppDirectBasePort);
 
             var configurationPresenter = new ConfigurationPresenter(new ConfigurationForm(), appDirect, presenter.DriverName);
             if (configurationPresenter.ShowDialog(owner) != System.Windows.Forms.DialogResult.OK) return false;

@@ -15,7 +15,7 @@ namespace Manager.Initialisers
 
         public Type Type => typeof (NamedPipePort);
 
-        public bool Initialise(object obj, System.Windows.Forms.Form owner, string driverName, Configuration configuration)
+        public bool Initialise(object obj, System.Windows.Forms.Form owner, string driverName)
         {
             var presenter = new VirtualPrinterPresenter();
             if (presenter.ShowDialog(owner) != System.Windows.Forms.DialogResult.OK) return false;

@@ -111,10 +111,11 @@ namespace Manager.UI
                 return;
             }
 
-            var image = IconsImageList.GetImageList(_form.CreateGraphics()).Images[item.GetType().ToString()];
+            using var formGraphics = _form.CreateGraphics();
+            using var image = IconsImageList.GetImageList(formGraphics).Images[item.GetType().ToString()];
             var g = e.Graphics;
-            Brush brush = new SolidBrush(e.State.HasFlag(DrawItemState.Selected) ? Color.White : Color.Black);
-            var boldFont = new Font(_font, FontStyle.Bold);
+            using Brush brush = new SolidBrush(e.State.HasFlag(DrawItemState.Selected) ? Color.White : Color.Black);
+            using var boldFont = new Font(_font, FontStyle.Bold);
             var textHeight = boldFont.Height*2;
             var strip = (LineHeight - textHeight)/2;
 

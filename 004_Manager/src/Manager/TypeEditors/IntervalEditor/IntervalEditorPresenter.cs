@@ -25,7 +25,7 @@ namespace Manager.TypeEditors.IntervalTypeEditor
 
             var everyLabel = new Label { Text = "Every:", Location = new Point(15, 15), Size = new Size(40, 15), TextAlign = ContentAlignment.TopLeft };
 
-            _everyUpDown = new NumericUpDown { Location = new Point(everyLabel.Right, 15), Value = interval.Every, Minimum = 1 };
+            _everyUpDown = new NumericUpDown { Location = new Point(everyLabel.Right, 15), Maximum = int.MaxValue, Value = interval.Every, Minimum = 1 };
 
             _unitOfMeasureNameComboBox = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right, Location = new Point(_everyUpDown.Right + 11, 15)};
             foreach (var value in System.Enum.GetValues(typeof(Interval.UnitOfMeasure)))

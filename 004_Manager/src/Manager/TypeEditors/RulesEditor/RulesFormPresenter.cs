@@ -55,8 +55,9 @@ namespace Manager.TypeEditors.RulesEditor
 
             rulesComboBox.SelectedIndexChanged += (o, args) =>
             {
-                textBox.Visible = rulesComboBox.SelectedIndex != (int)Rule.Conditions.IsTrue &&
-                                  rulesComboBox.SelectedIndex != (int)Rule.Conditions.IsFalse;
+                // a script rule's value is its script: only Color's conditions take no value
+                textBox.Visible = variableComboBox.SelectedIndex != (int)Rule.VariableNames.Color ||
+                                  !Equals(rulesComboBox.SelectedItem, Rule.Conditions.IsTrue) && !Equals(rulesComboBox.SelectedItem, Rule.Conditions.IsFalse);
             };
 
             variableComboBox.SelectedIndexChanged += (sender, args) =>

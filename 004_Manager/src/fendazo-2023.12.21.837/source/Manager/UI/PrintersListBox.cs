@@ -49,7 +49,7 @@ namespace Manager.UI
 
         private void OnMeasureItem(object sender, MeasureItemEventArgs e)
         {
-            var graphics = Parent.CreateGraphics();
+            using var graphics = Parent.CreateGraphics();
             _lineHeight = (int)(48f * graphics.DpiY / 96f);
             e.ItemWidth = Parent.Width;
             e.ItemHeight = _lineHeight;
@@ -73,12 +73,13 @@ namespace Manager.UI
                 return;
             }
 
-            var image = IconsImageList.GetImageList(Parent.CreateGraphics()).Images[shadowDataItem.Type.ToString()];
+            using var parentGraphics = Parent.CreateGraphics();
+            using var image = IconsImageList.GetImageList(parentGraphics).Images[shadowDataItem.Type.ToString()];
             var graphics = e.Graphics;
-            var brush = new SolidBrush(e.State.HasFlag(DrawItemState.Selected) ? Color.White : Color.Black);
+            using var brush = new SolidBrush(e.State.HasFlag(DrawItemState.Selected) ? Color.White : Color.Black);
             var height = _font.Height * 2;
             var off = (_lineHeight - height) / 2;
-            var textFont = new Font(_font, FontStyle.Bold);
+            using var textFont = new Font(_font, FontStyle.Bold);
 
             // draw icon
             if (image != null)
