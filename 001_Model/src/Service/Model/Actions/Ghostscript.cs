@@ -125,7 +125,7 @@ namespace Model.Actions
                 // Respect timeout option
                 int ghostscriptTimeoutSeconds = (int)scope.GetValue("_GhostscriptTimeoutSeconds");
                 int ghostscriptTimeoutMilliseconds = ghostscriptTimeoutSeconds <= 0 ? -1 : ghostscriptTimeoutSeconds * 1000;
-                if (!proc.WaitForExit(ghostscriptTimeoutMilliseconds) && ghostscriptTimeoutSeconds != 0)
+                if (!proc.WaitForExit(ghostscriptTimeoutMilliseconds))
                 {
                     Logger.LogWarning("Killing Ghostscript process after timeout");
                     proc.Kill();

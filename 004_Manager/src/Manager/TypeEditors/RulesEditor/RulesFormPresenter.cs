@@ -55,9 +55,8 @@ namespace Manager.TypeEditors.RulesEditor
 
             rulesComboBox.SelectedIndexChanged += (o, args) =>
             {
-                // a script rule's value is its script: only Color's conditions take no value
-                textBox.Visible = variableComboBox.SelectedIndex != (int)Rule.VariableNames.Color ||
-                                  !Equals(rulesComboBox.SelectedItem, Rule.Conditions.IsTrue) && !Equals(rulesComboBox.SelectedItem, Rule.Conditions.IsFalse);
+                // only Color's conditions (IsTrue, IsFalse) take no value; a script rule's value is its script
+                textBox.Visible = variableComboBox.SelectedIndex != (int)Rule.VariableNames.Color;
             };
 
             variableComboBox.SelectedIndexChanged += (sender, args) =>
