@@ -149,16 +149,16 @@ namespace Model
 
         private ParseTreeNode And()
         {
-            ParseTreeNode left = Equaluality();
+            ParseTreeNode left = Equality();
             while (_currentToken.TokenType == TokenType.And)
             {
                 Match(TokenType.And);
-                left = new ParseTreeNode(NodeType.And, null, new[] { left, Equaluality() });
+                left = new ParseTreeNode(NodeType.And, null, new[] { left, Equality() });
             }
             return left;
         }
 
-        private ParseTreeNode Equaluality()
+        private ParseTreeNode Equality()
         {
             ParseTreeNode term = Relational();
             switch (_currentToken.TokenType)

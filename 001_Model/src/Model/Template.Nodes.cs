@@ -10,7 +10,7 @@ using Model.Actions.Support;
 namespace Model
 {
     /// <summary>
-    ///   템플릿
+    ///   A text whose variables, filters and tags are merged with a job's context.
     /// </summary>
     public partial class Template
     {

@@ -233,8 +233,8 @@ namespace Model.Actions
                 networkStream.WriteByte(0x0a); // LF
                 networkStream.Flush();
 
-                int resNode = networkStream.ReadByte();
-                if (resNode != 0x00)
+                int response = networkStream.ReadByte();
+                if (response != 0x00)
                 {
                     throw new ApplicationException("LPD server refused print job.");
                 }
@@ -254,8 +254,8 @@ namespace Model.Actions
                 networkStream.WriteByte(0x02); // Start of control header
                 networkStream.Write(nHeaderLength, 0, nHeaderLength.Length);
                 networkStream.Flush();
-                resNode = networkStream.ReadByte();
-                if (resNode != 0x00)
+                response = networkStream.ReadByte();
+                if (response != 0x00)
                 {
                     throw new ApplicationException("LPD server refused print control header.");
                 }
@@ -263,8 +263,8 @@ namespace Model.Actions
                 networkStream.Write(nHeader, 0, nHeader.Length); // Control header
                 networkStream.WriteByte(0x00);
                 networkStream.Flush();
-                resNode = networkStream.ReadByte();
-                if (resNode != 0x00)
+                response = networkStream.ReadByte();
+                if (response != 0x00)
                 {
                     throw new ApplicationException("LPD server refused print control file.");
                 }
@@ -275,8 +275,8 @@ namespace Model.Actions
                 networkStream.WriteByte(0x03); // Start of data header
                 networkStream.Write(docHeader, 0, docHeader.Length);
                 networkStream.Flush();
-                resNode = networkStream.ReadByte();
-                if (resNode != 0x00)
+                response = networkStream.ReadByte();
+                if (response != 0x00)
                 {
                     throw new ApplicationException("LPD server refused print control file.");
                 }

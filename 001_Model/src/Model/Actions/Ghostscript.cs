@@ -78,8 +78,8 @@ namespace Model.Actions
 
             bool diagnostics = scope.GetValue("_GhostscriptDiagnostics");
             var destinationPath = Template.Merge(scope, DestinationFile);
-            var destinationPathDirecotry = Path.GetDirectoryName(destinationPath);
-            if (destinationPathDirecotry == null)
+            var destinationPathDirectory = Path.GetDirectoryName(destinationPath);
+            if (destinationPathDirectory == null)
             {
                 throw new ApplicationException("Directory does not exist in GhostScript.Run");
             }
@@ -123,7 +123,7 @@ namespace Model.Actions
                 }
 
                 // Respect timeout option
-                int ghostscriptTimeoutSeconds = (int)scope.GetValue("_GhostscriptTimeoutSeconds");
+                int ghostscriptTimeoutSeconds = scope.GetValue("_GhostscriptTimeoutSeconds");
                 int ghostscriptTimeoutMilliseconds = ghostscriptTimeoutSeconds <= 0 ? -1 : ghostscriptTimeoutSeconds * 1000;
                 if (!proc.WaitForExit(ghostscriptTimeoutMilliseconds))
                 {
@@ -139,9 +139,9 @@ namespace Model.Actions
                 }
 
                 // Create target directory if not exists
-                if (!Directory.Exists(destinationPathDirecotry))
+                if (!Directory.Exists(destinationPathDirectory))
                 {
-                    Directory.CreateDirectory(destinationPathDirecotry);
+                    Directory.CreateDirectory(destinationPathDirectory);
                 }
 
                 // Delete the destination file if already exists & we are overwiting

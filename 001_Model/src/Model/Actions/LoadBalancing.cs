@@ -179,8 +179,8 @@ namespace Model.Actions
             if (this.UseSamePrinter && user != null && this._previousJobsByUser.ContainsKey(user))
             {
                 var prev = this._previousJobsByUser[user];
-                double rv = (prev.When - DateTime.Now).Duration().TotalMinutes;
-                if (rv >= this.Timeout)
+                double minutesSinceLastJob = (prev.When - DateTime.Now).Duration().TotalMinutes;
+                if (minutesSinceLastJob >= this.Timeout)
                 {
                     // Remove from list print again.
                     this._previousJobsByUser.Remove(user);

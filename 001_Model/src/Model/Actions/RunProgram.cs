@@ -148,8 +148,8 @@ namespace Model.Actions
                 if (PipeStdOutTo == PipeStdOut.Log || PipeStdOutTo == PipeStdOut.Variable) process.BeginOutputReadLine();
                 if (PipeStdErrToLog) process.BeginErrorReadLine();
 
-                var originalStdout = context.GetValue("_stream") as Stream;
-                if (originalStdout == null)
+                var originalStream = context.GetValue("_stream") as Stream;
+                if (originalStream == null)
                 {
                     throw new ApplicationException("No _stream object in Reprint.Run");
                 }
@@ -157,11 +157,11 @@ namespace Model.Actions
                 Task copyToStdin = null;
                 if (PipePFToStdin)
                 {
-                    originalStdout.Seek(0, SeekOrigin.Begin);
+                    originalStream.Seek(0, SeekOrigin.Begin);
                     // fed while standard output is read: a program that writes before it has read all its input would block both
                     copyToStdin = Task.Run(() =>
                     {
-                        originalStdout.CopyTo(process.StandardInput.BaseStream);
+                        originalStream.CopyTo(process.StandardInput.BaseStream);
                         process.StandardInput.BaseStream.Close();
                     });
                 }
@@ -184,9 +184,9 @@ namespace Model.Actions
                 switch (PipeStdOutTo)
                 {
                     case PipeStdOut.PrintFile:
-                        originalStdout.SetLength(0);
+                        originalStream.SetLength(0);
                         stream.Seek(0, SeekOrigin.Begin);
-                        stream.CopyTo(originalStdout);
+                        stream.CopyTo(originalStream);
                         break;
                     case PipeStdOut.Variable:
                         context.SetValue(VariableName, sb.ToString().TrimEnd('\r', '\n'));

@@ -32,7 +32,7 @@ namespace Model
                 case "Failover":
                     return ReadFailover(xml) as T;
                 case "LoadBalancing":
-                    return ReadLoadBalncing(xml) as T;
+                    return ReadLoadBalancing(xml) as T;
                 case "LogMessage":
                     return ReadLogMessage(xml) as T;
                 case "Port":
@@ -198,7 +198,7 @@ namespace Model
             };
         }
         
-        private static LoadBalancing ReadLoadBalncing(XElement xml)
+        private static LoadBalancing ReadLoadBalancing(XElement xml)
         {
             return new LoadBalancing
             {

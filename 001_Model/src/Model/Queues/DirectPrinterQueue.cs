@@ -133,7 +133,7 @@ namespace Model.Queues
                 // Closing the server socket is not fatal, it is only called on app shutdown
                 _stopped.Set();
             }
-            catch (SocketException ex) when (ex.ErrorCode == 10054) // An existing connection was forcibly closed by the remote host. 
+            catch (SocketException ex) when (ex.SocketErrorCode == SocketError.ConnectionReset) // An existing connection was forcibly closed by the remote host. 
             {
                 Logger.LogError($"SocketException {ex.ErrorCode} in {nameof(DirectPrinterQueue)}:{nameof(AcceptConnection)}. {ex.Message}");
                 ((Socket)ar.AsyncState).Close();
@@ -184,7 +184,7 @@ namespace Model.Queues
                         state);
                 }
             }
-            catch (SocketException ex) when (ex.ErrorCode == 10054)  // An existing connection was forcibly closed by the remote host.
+            catch (SocketException ex) when (ex.SocketErrorCode == SocketError.ConnectionReset)  // An existing connection was forcibly closed by the remote host.
             {
                 Logger.LogError($"SocketException {ex.ErrorCode} in {nameof(DirectPrinterQueue)}:{nameof(Read)}. {ex.Message}");
                 var state = (ConnectionState)ar.AsyncState;

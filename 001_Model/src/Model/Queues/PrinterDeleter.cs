@@ -18,8 +18,8 @@ namespace Model.Queues
                 // Wait a little while for the printer to "become purged"
                 for (var i = 0; i < 50; i++)
                 {
-                    var jobInfo2s = printer.EnumJobs(1);
-                    if (!jobInfo2s.Any()) break;
+                    var jobs = printer.EnumJobs(1);
+                    if (!jobs.Any()) break;
                     Thread.Sleep(100);
                 }
             }

@@ -379,13 +379,13 @@ namespace Model.Queues
                 // Receive the required buffer size
                 var result = NativeMethods.GetTcpTable2(tcpTable, ref bufferSize, false);
 
-                if (result != 0 && result != 0x7a)
+                if (result != 0 && result != NativeMethods.ERROR_INSUFFICIENT_BUFFER)
                 {
                     throw new Win32Exception((int)result);
                 }
 
                 // Allocate memory for the buffer
-                while (result == 0x7a)
+                while (result == NativeMethods.ERROR_INSUFFICIENT_BUFFER)
                 {
                     if (tcpTable != IntPtr.Zero)
                     {
@@ -394,7 +394,7 @@ namespace Model.Queues
 
                     tcpTable = Marshal.AllocHGlobal((int)bufferSize);
                     result = NativeMethods.GetTcpTable2(tcpTable, ref bufferSize, false);
-                    if (result != 0 && result != 0x7a)
+                    if (result != 0 && result != NativeMethods.ERROR_INSUFFICIENT_BUFFER)
                     {
                         throw new Win32Exception((int)result);
                     }

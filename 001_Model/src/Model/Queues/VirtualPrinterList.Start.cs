@@ -13,7 +13,7 @@ namespace Model.Queues
             {
                 printer.Start(config, semaphore);
             }
-            catch (SocketException ex) when (ex.ErrorCode == 10048 && printer is DirectPrinterQueue directQueue)
+            catch (SocketException ex) when (ex.SocketErrorCode == SocketError.AddressAlreadyInUse && printer is DirectPrinterQueue directQueue)
             {
                 var names = string.Join(", ", printer.PrinterNames);
                 Logger.LogError("Unable to start virtual printer '" + names + "'.");

@@ -155,12 +155,12 @@ namespace Model.Queues
             return new Lazy<string>(() =>
             {
                 Logger.LogInfo("Writing PrintFilePath temporary file");
-                var faxPath = Path.GetTempFileName();
-                using (var fs = File.OpenWrite(faxPath))
+                var printFilePath = Path.GetTempFileName();
+                using (var fs = File.OpenWrite(printFilePath))
                 {
                     stream.Seek(0, SeekOrigin.Begin);
                     stream.CopyTo(fs);
-                    return faxPath;
+                    return printFilePath;
                 }
             });
         }

@@ -139,8 +139,8 @@ namespace Model.VirtualPrinters
         private NamedPipeServerStream CreatePipeStream()
         {
             var sec = new PipeSecurity();
-            var everyone = new SecurityIdentifier(WellKnownSidType.AuthenticatedUserSid, null);
-            sec.AddAccessRule(new PipeAccessRule(everyone, PipeAccessRights.FullControl, AccessControlType.Allow));
+            var authenticatedUsers = new SecurityIdentifier(WellKnownSidType.AuthenticatedUserSid, null);
+            sec.AddAccessRule(new PipeAccessRule(authenticatedUsers, PipeAccessRights.FullControl, AccessControlType.Allow));
             return new NamedPipeServerStream(PortName.Substring(@"\\.\pipe\".Length), PipeDirection.In, -1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous, 1000000, 1000000, sec);
         }
 

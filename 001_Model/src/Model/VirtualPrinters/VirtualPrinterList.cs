@@ -47,7 +47,7 @@ namespace Model.VirtualPrinters
             {
                 printer.Start(config, lck);
             }
-            catch (SocketException ex) when (ex.ErrorCode == 10048 && printer is AppDirectPort)
+            catch (SocketException ex) when (ex.SocketErrorCode == SocketError.AddressAlreadyInUse && printer is AppDirectPort)
             {
                 var directPort = (AppDirectPort)printer;
                 var names = string.Join(", ", printer.PrinterNames);
