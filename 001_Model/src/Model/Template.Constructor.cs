@@ -15,7 +15,7 @@ namespace Model
                 ["trim"] = (dynamic variable, List<object> parameters) => variable.Trim(),
                 ["lower"] = (dynamic variable, List<object> parameters) => variable.ToLower(),
                 ["upper"] = (dynamic variable, List<object> parameters) => variable.ToUpper(),
-                ["string"] = (dynamic variable, List<object> paremeters) => variable.ToString(),
+                ["string"] = (dynamic variable, List<object> parameters) => variable.ToString(),
                 ["substring"] = OnSubString,
                 ["truncate"] = OnTruncate,
                 ["title"] = OnTitle,

@@ -14,7 +14,7 @@ namespace Model
     {
         private object StripSlashes(dynamic variable)
         {
-            string value = variable.ToString() as string;
+            string value = variable.ToString();
             if (value == null) return null;
 
             return value.Where(c => c != '\\' && c != '/').Aggregate(new StringBuilder(), (builder, c) => builder.Append(c)).ToString();
@@ -22,7 +22,7 @@ namespace Model
 
         private object StripInvalidPathCharacters(dynamic variable)
         {
-            string value = variable.ToString() as string;
+            string value = variable.ToString();
             if (value == null) return null;
 
             return value.Where(c => !Path.GetInvalidPathChars().Contains(c) && !Path.GetInvalidFileNameChars().Contains(c)).Aggregate(new StringBuilder(), (builder, c) => builder.Append(c)).ToString();

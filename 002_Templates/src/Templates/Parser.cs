@@ -125,15 +125,15 @@ namespace Templates {
     }
 
     private TreeNode And() {
-      TreeNode result = Equaluality();
+      TreeNode result = Equality();
       while (_currentToken.TokenType == TokenType.And) {
         Match(TokenType.And);
-        result = new TreeNode(NodeType.And, null, new[] { result, Equaluality() });
+        result = new TreeNode(NodeType.And, null, new[] { result, Equality() });
       }
       return result;
     }
 
-    private TreeNode Equaluality() {
+    private TreeNode Equality() {
       TreeNode result = Relational();
       switch (_currentToken.TokenType) {
         case TokenType.Equal:
