@@ -6,7 +6,7 @@ using System.Threading;
 
 namespace ForegroundService
 {
-    public static class ForegoundProgram
+    public static class ForegroundProgram
     {
         [STAThread]
         static void Main()
