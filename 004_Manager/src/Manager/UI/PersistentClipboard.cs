@@ -28,10 +28,10 @@ namespace Manager.UI
         }
         public static void SendObjectToClipboard(PersistentObject obj)
         {
-            StringWriter sr = new StringWriter();
+            StringWriter writer = new StringWriter();
             XmlSerializer ser = new XmlSerializer(typeof(PersistentObject));
-            ser.Serialize(sr, obj);
-            string xml = sr.GetStringBuilder().ToString();
+            ser.Serialize(writer, obj);
+            string xml = writer.GetStringBuilder().ToString();
             Clipboard.SetDataObject(new DataObject("pdxml", xml));
         }
     }

@@ -8,24 +8,24 @@ namespace Manager.UI
     {
         public static void SetHelpHeight(this PropertyGrid grid, int height)
         {
-            var webBrowser = grid.GetDocComment();
+            var docComment = grid.GetDocComment();
 
-            var wbType = webBrowser.GetType();
-            if (wbType.BaseType == null)
+            var docCommentType = docComment.GetType();
+            if (docCommentType.BaseType == null)
             {
                 return;
             }
 
-            var userSized = wbType.BaseType.GetField("userSized", BindingFlags.Instance | BindingFlags.NonPublic);
+            var userSized = docCommentType.BaseType.GetField("userSized", BindingFlags.Instance | BindingFlags.NonPublic);
 
-            userSized?.SetValue(webBrowser, true);
-            var linesProperty = wbType.GetProperty("Lines");
+            userSized?.SetValue(docComment, true);
+            var linesProperty = docCommentType.GetProperty("Lines");
             if (linesProperty == null)
             {
                 return;
             }
 
-            linesProperty.SetValue(webBrowser, height, null);
+            linesProperty.SetValue(docComment, height, null);
             grid.HelpVisible = true;
         }
 
@@ -38,7 +38,7 @@ namespace Manager.UI
             }
 
             var controls = grid.Controls;
-            return controls.Cast<Control>().Select(control => control)
+            return controls.Cast<Control>()
                 .FirstOrDefault(control => control.GetType().Name == "DocComment");
         }
     }

@@ -32,16 +32,16 @@ namespace Manager.UI
                 return;
             }
 
-            var serviceStatus = ServiceStatusManagerFactory.GetServiceControl();
+            var serviceControl = ServiceStatusManagerFactory.GetServiceControl();
             ManagerProgram.Configuration.VirtualPrinters[index] = printer;
 
             var progress = new ProgressFormPresenter("Saving virtual printer");
-            progress.EnableQuitButton((o, e) => serviceStatus.Kill());
-            progress.Run(window, (Action)(() =>
+            progress.EnableQuitButton((o, e) => serviceControl.Kill());
+            progress.Run(window, () =>
             {
                 CleanUpAccumulatedData();
                 ManagerProgram.Configuration.Save(true);
-            }));
+            });
         }
 
         private static string GetPrinterDriver(this PersistentObject selectedPrinter)
@@ -76,7 +76,7 @@ namespace Manager.UI
             }
 
             var progress = new ProgressFormPresenter("Deleting virtual printer");
-            progress.Run(control, (Action)(() =>
+            progress.Run(control, () =>
                                  {
                                      foreach (var queue in queues)
                                      {
@@ -112,7 +112,7 @@ namespace Manager.UI
 
                                      CleanUpAccumulatedData();
                                      ManagerProgram.Configuration.Save(true);
-                                 }));
+                                 });
         }
 
         public static void CleanUpAccumulatedData()
@@ -159,7 +159,7 @@ namespace Manager.UI
         {
 
             var progressFormPresenter = new ProgressFormPresenter("Converting legacy printers");
-            progressFormPresenter.Run(parent, (Action)(() =>
+            progressFormPresenter.Run(parent, () =>
             {
                 var existingLegacyIndex = ManagerProgram.Configuration.VirtualPrinters.IndexOf(legacyQueue);
                 if (existingLegacyIndex == -1)
@@ -168,7 +168,7 @@ namespace Manager.UI
                 }
 
                 var port       = ManagerProgram.Configuration.GetNextAvailablePortNumber(ManagerProgram.Configuration.Options.AppDirectBasePort);
-                var standardHr = new StandardQueue
+                var standardQueue = new StandardQueue
                 {
                     Children   = legacyQueue.Children,
                     PortNumber = port,
@@ -177,8 +177,8 @@ namespace Manager.UI
 
                 var portCreator = new TcpipPortCreator
                 {
-                    PortNumber = standardHr.PortNumber,
-                    PortName = standardHr.PortName
+                    PortNumber = standardQueue.PortNumber,
+                    PortName = standardQueue.PortName
                 };
                 portCreator.Do();
                 try
@@ -199,7 +199,7 @@ namespace Manager.UI
                             var info = printer.GetPrinter();
                             Logger.LogTrace($"Old port name(s): {info.pPortName}");
                             info.pPortName = info.pPortName.Replace(legacyQueue.PortName,
-                                                     standardHr.PortName);
+                                                     standardQueue.PortName);
                             Logger.LogTrace($"New port name(s): {info.pPortName}");
                             printer.SetPrinter(info, 0);
                         }
@@ -213,7 +213,7 @@ namespace Manager.UI
                 }
 
                 // Replace legacy with standard
-                ManagerProgram.Configuration.VirtualPrinters[existingLegacyIndex] = standardHr;
+                ManagerProgram.Configuration.VirtualPrinters[existingLegacyIndex] = standardQueue;
 
                 ManagerProgram.Configuration.Save(true);
                 try
@@ -226,7 +226,7 @@ namespace Manager.UI
                 }
 
                 Logger.LogInfo($"Completed converting legacy virtual printer to standard.");
-            }));
+            });
         }
 
 
@@ -243,14 +243,14 @@ namespace Manager.UI
                                                              .OfType<IWin32Queue>()
                                                              .Where(win32PrinterQueue => IsOrphanedPrinter(win32PrinterQueue))
                                                              .ToList();
-            var bereavedPrinterPorts = SafePrinter.EnumPorts()
+            var orphanedPrinterPorts = SafePrinter.EnumPorts()
                                                   .Where(port => port.Name.StartsWith("com.printdistributor.port_")
                                                                  || port.Name.StartsWith(@"\\.\pipe\"))
-                                                  .Where(IsBereavedPrinterPort);
+                                                  .Where(IsOrphanedPrinterPort);
             control.Invoke(new Action((() =>
             {
                 DeleteOrphanedQueues(orphanedWin32PrinterQueues, control);
-                DeleteBereavedWindowsPortsAndPrinters(bereavedPrinterPorts, control);
+                DeleteOrphanedWindowsPortsAndPrinters(orphanedPrinterPorts, control);
             })));
         }
 
@@ -267,17 +267,17 @@ namespace Manager.UI
                 }
 
                 var progress = new ProgressFormPresenter("Deleting virtual printer");
-                progress.Run(control, (Action)(() =>
+                progress.Run(control, () =>
                 {
                     (orphanedQueue as IQueue)?.Delete();
                     ManagerProgram.Configuration.VirtualPrinters.Remove((PersistentObject)orphanedQueue);
                     CleanUpAccumulatedData();
                     ManagerProgram.Configuration.Save(true);
-                }));
+                });
             }
         }
 
-        private static void DeleteBereavedWindowsPortsAndPrinters(IEnumerable<PORT_INFO_1> orphanedPorts, Control control)
+        private static void DeleteOrphanedWindowsPortsAndPrinters(IEnumerable<PORT_INFO_1> orphanedPorts, Control control)
         {
             foreach (var port in orphanedPorts)
             {
@@ -312,7 +312,7 @@ namespace Manager.UI
         private static void DeletePortAndPrinters(IEnumerable<string> printerNames, string portName, Control control)
         {
             var progress = new ProgressFormPresenter("Deleting printers and port");
-            progress.Run(control, (Action)(() =>
+            progress.Run(control, () =>
             {
                 foreach (var printerName in printerNames)
                 {
@@ -330,10 +330,10 @@ namespace Manager.UI
 
                 Logger.LogInfo($"Deleting port {portName}");
                 SafePrinter.DeletePort(portName);
-            }));
+            });
         }
 
-        private static bool IsBereavedPrinterPort(PORT_INFO_1 port)
+        private static bool IsOrphanedPrinterPort(PORT_INFO_1 port)
         {
             return ManagerProgram.Configuration.VirtualPrinters
                                  .OfType<IWin32Queue>()

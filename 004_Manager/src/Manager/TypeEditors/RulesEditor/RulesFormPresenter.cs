@@ -230,13 +230,13 @@ namespace Manager.TypeEditors.RulesEditor
             foreach (Control panel in _form.rulesPanel.Controls)
             {
                 var controlCollection = panel.Controls;
-                var variableNameCombBox = (ComboBox) controlCollection[0];
+                var variableNameComboBox = (ComboBox) controlCollection[0];
                 var conditionComboBox = (ComboBox) controlCollection[1];
                 var valueTextBox = controlCollection[2];
 
                 var rule = new Rule
                 {
-                    VariableName = (Rule.VariableNames)variableNameCombBox.SelectedIndex,
+                    VariableName = (Rule.VariableNames)variableNameComboBox.SelectedIndex,
                     Condition = (Rule.Conditions)System.Enum.Parse(typeof(Rule.Conditions), conditionComboBox.SelectedItem.ToString()),
                     Value = valueTextBox.Text
                 };
@@ -244,7 +244,7 @@ namespace Manager.TypeEditors.RulesEditor
                 rules.RulesCollection.Add(rule);
             }
 
-            rules.Apply = (Rules.Applies)_form.applyCombBox.SelectedIndex;
+            rules.Apply = (Rules.Applies)_form.applyComboBox.SelectedIndex;
 
             return rules;
         }
@@ -258,18 +258,18 @@ namespace Manager.TypeEditors.RulesEditor
                 var rulePanel = CreateRulePanel();
 
                 var controlCollection = rulePanel.Controls;
-                var variableNameCombBox = (ComboBox)controlCollection[0];
+                var variableNameComboBox = (ComboBox)controlCollection[0];
                 var conditionComboBox = (ComboBox)controlCollection[1];
                 var valueTextBox = controlCollection[2];
 
-                variableNameCombBox.SelectedIndex = (int) rule.VariableName;
+                variableNameComboBox.SelectedIndex = (int) rule.VariableName;
                 conditionComboBox.SelectedItem = rule.Condition;
                 valueTextBox.Text = rule.Value;
 
                 _form.rulesPanel.Controls.Add(rulePanel);
             }
 
-            _form.applyCombBox.SelectedIndex = (int) rules.Apply;
+            _form.applyComboBox.SelectedIndex = (int) rules.Apply;
         }
     }
 }
