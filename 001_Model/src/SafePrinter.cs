@@ -57,6 +57,7 @@ namespace Model {
         if (NativeMethods.SetPrinter(handle, 2, info2Ptr, command) == 0)
           throw new Win32Exception();
       } finally {
+        Marshal.DestroyStructure<PRINTER_INFO_2>(info2Ptr);
         Marshal.FreeHGlobal(info2Ptr);
       }
     }
@@ -96,6 +97,7 @@ namespace Model {
         if (NativeMethods.SetJob(handle, id, level, jobPtr, 0) == 0)
           throw new Win32Exception();
       } finally {
+        Marshal.DestroyStructure<T>(jobPtr);
         Marshal.FreeHGlobal(jobPtr);
       }
     }
@@ -154,11 +156,15 @@ namespace Model {
         Logger.LogWarning($"Printer {printerName} already exists, setting port and driver");
         PRINTER_DEFAULTS defaults = new PRINTER_DEFAULTS() { DesiredPrinterAccess = PRINTER_ACCESS_MASK.PRINTER_ALL_ACCESS };
         SafePrinter printer = OpenPrinter(printerName, ref defaults);
-
-        PRINTER_INFO_2 info = printer.GetPrinter();
-        info.pPortName = portName;
-        info.pDriverName = driverName;
-        printer.SetPrinter(info, 0);
+        try {
+          PRINTER_INFO_2 info = printer.GetPrinter();
+          info.pPortName = portName;
+          info.pDriverName = driverName;
+          printer.SetPrinter(info, 0);
+        } catch {
+          printer.Dispose();
+          throw;
+        }
         return printer;
       } else {
         var pInfo = new PRINTER_INFO_2() {

@@ -47,7 +47,7 @@ namespace Model
             {
                 using (var tmp = new TemporaryFile())
                 {
-                    var process = new Process
+                    using var process = new Process
                     {
                         StartInfo =
                         {
@@ -70,6 +70,7 @@ namespace Model
                     else
                     {
                         Logger.LogWarning("msinfo32.exe failed to exit in time.");
+                        process.Kill();
                     }
                 }
             }

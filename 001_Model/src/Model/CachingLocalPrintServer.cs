@@ -21,8 +21,8 @@ namespace Model
                 {
                     _queues = SafePrinter.EnumLocalPrinters<PRINTER_INFO_5>().ToList();
                 }
+                return _queues;
             }
-            return _queues;
         }
 
         public static void Reset()

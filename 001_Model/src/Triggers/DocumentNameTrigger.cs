@@ -54,7 +54,7 @@ public class DocumentNameTrigger : PersistentObject, ITrigger
         var context = contexts != null ? contexts.Last() : null;
         var comparison = IgnoreCase ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal;
         var name = context?.GetValue("DocumentName") as string;
-        if (name != null && name.IndexOf(SearchText, comparison) != -1)
+        if (name != null && name.IndexOf(SearchText ?? "", comparison) != -1)
         {
             Logger.LogInfo($"'{Title}' triggered in Accumulate action");
             return true;

@@ -60,6 +60,8 @@ public class TextSearchTrigger : PersistentObject, ITrigger
             throw new ApplicationException("Missing stream in TextSearchTrigger");
 
         var searchValue = System.Text.Encoding.ASCII.GetBytes(Text);
+        if (searchValue.Length == 0)
+            return true;
 
         var start = 0L;
         while (true)

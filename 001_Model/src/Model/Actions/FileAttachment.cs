@@ -94,6 +94,7 @@ namespace Model.Actions
                 throw new ApplicationException("The file " + path + " does not exist, Path property must reference a file.");
             }
 
+            string mediaType = GetMimeType(name);
             FileStream fs = File.OpenRead(path);
 
             if (fs == null)
@@ -106,7 +107,7 @@ namespace Model.Actions
             return new System.Net.Mail.Attachment(
                 contentStream: fs,
                 name: name,
-                mediaType: GetMimeType(name));
+                mediaType: mediaType);
         }
 
         /// <summary>

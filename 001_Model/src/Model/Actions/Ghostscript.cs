@@ -98,7 +98,7 @@ namespace Model.Actions
                     Logger.LogInfo("Ghostscript arguments: " + arguments, scope);
                 }
 
-                var proc = new Process
+                using var proc = new Process
                 {
                     StartInfo = new ProcessStartInfo
                     {
@@ -131,6 +131,7 @@ namespace Model.Actions
                     proc.Kill();
                     throw new ApplicationException($"Ghostscript Reprint timed out after {ghostscriptTimeoutSeconds} seconds.");
                 }
+                proc.WaitForExit(); // waits for the asynchronous output handlers too
 
                 // Check process exited with normal exit code
                 if (proc.ExitCode != 0)

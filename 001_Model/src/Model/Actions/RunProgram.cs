@@ -108,7 +108,7 @@ namespace Model.Actions
                 throw new ApplicationException("Program does not exist: " + Program);
             }
 
-            var process = new Process
+            using var process = new Process
             {
                 StartInfo =
                 {

@@ -24,6 +24,7 @@ namespace Model.ActiveScripting
 
 		public void Run(string script)
 		{
+			_activeScriptSite.ScriptException = null;
 			try
 			{
 				object result;
@@ -70,6 +71,7 @@ namespace Model.ActiveScripting
 
 		public object Evaluate(string script)
 		{
+			_activeScriptSite.ScriptException = null;
 			try
 			{
 				object result;

@@ -29,7 +29,8 @@ namespace Model
     public static Configuration Load()
     {
       Configuration result = null;
-      GetMutex().Do(() =>
+      using var mutex = GetMutex();
+      mutex.Do(() =>
       {
         if (!File.Exists(Paths.ConfigFile))
         {
@@ -118,8 +119,14 @@ namespace Model
         IServiceControl serviceControl = ServiceStatusManagerFactory.GetServiceControl();
         serviceControl.Stop();
         serviceControl.WaitForStopped();
-        this.SaveToFile();
-        serviceControl.Start();
+        try
+        {
+          this.SaveToFile();
+        }
+        finally
+        {
+          serviceControl.Start();
+        }
       }
       else
       {

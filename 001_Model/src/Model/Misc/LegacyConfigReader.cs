@@ -202,7 +202,7 @@ namespace Model
         {
             return new LoadBalancing
             {
-                Guid = new Guid(xml?.Element("UID")?.Value ?? ""),
+                Guid = new Guid(xml?.Element("UID")?.Value ?? Guid.NewGuid().ToString()),
                 Children = ReadActions(xml?.Element("Actions"))
             };
         }

@@ -109,10 +109,11 @@ namespace Model.Queues
 
         private void AcceptConnection(IAsyncResult ar)
         {
+            Socket childSocket = null;
             try
             {
                 // Complete the connection
-                var childSocket = ((Socket)ar.AsyncState).EndAccept(ar);
+                childSocket = ((Socket)ar.AsyncState).EndAccept(ar);
 
                 // Set up the connection state
                 var connectionState = new ConnectionState
@@ -137,12 +138,16 @@ namespace Model.Queues
             {
                 Logger.LogError($"SocketException {ex.ErrorCode} in {nameof(DirectPrinterQueue)}:{nameof(AcceptConnection)}. {ex.Message}");
                 ((Socket)ar.AsyncState).Close();
-                _socket = CreateSocketBindListenAndAccept();
+                if (_socket != null) _socket = CreateSocketBindListenAndAccept();
+                else _stopped.Set();
             }
             catch (Exception ex)
             {
                 Logger.LogError(ex.Message);
-                _stopped.Set();
+                childSocket?.Close();
+                var serverSocket = _socket;
+                if (serverSocket != null) serverSocket.BeginAccept(AcceptConnection, serverSocket);
+                else _stopped.Set();
             }
         }
 
@@ -190,8 +195,13 @@ namespace Model.Queues
                 var state = (ConnectionState)ar.AsyncState;
                 state.ChildSocket.Close();
                 state.HybridStream.Close();
-                _socket?.Close();
-                _socket = CreateSocketBindListenAndAccept();
+                var serverSocket = _socket;
+                if (serverSocket != null)
+                {
+                    serverSocket.Close();
+                    _socket = CreateSocketBindListenAndAccept();
+                }
+                else _stopped.Set();
             }
             catch (Exception ex)
             {

@@ -172,7 +172,7 @@ namespace Model.Queues
                         }
                         
                         var printfile = new HybridStream();
-                        var context = Jobs.GetContextFromJobInformation(PrinterNames, printfile);
+                        var context = Jobs.GetContextFromJobInformation(PrinterNames, printfile) ?? new Context();
                         if (context != null)
                         {
                             _config.FillContext(context);
@@ -221,9 +221,10 @@ namespace Model.Queues
                         StartNewPipe();
                     }
                 }
-                catch
+                catch (Exception restartException)
                 {
-                    // Do nothing
+                    Logger.LogError($"Unable to start the next pipe: {restartException.Message}");
+                    _stopped.Set();
                 }
             }
             

@@ -201,6 +201,7 @@ namespace Model.Queues
                 Logger.LogError("An unexpected socket exception occured in AcceptConnection");
                 Logger.LogError("Error code: " + ex.ErrorCode);
                 Logger.LogError(ex.Message);
+                ((Socket)ar.AsyncState).Close();
                 RestartSocket();
             }
             catch (Exception ex)
@@ -277,6 +278,9 @@ namespace Model.Queues
             catch (Exception ex)
             {
                 Logger.LogError("Exception in StandardQueue:Read: " + ex.Message);
+                var state = (ConnectionState)ar.AsyncState;
+                state.ChildSocket.Close();
+                state.HybridStream.Dispose();
             }
         }
 

@@ -179,6 +179,7 @@ namespace Model.VirtualPrinters
                 Logger.LogError("An unexpected socket exception occured in AcceptConnection");
                 Logger.LogError($"Error code: {ex.ErrorCode}");
                 Logger.LogError(ex.Message);
+                ((Socket)ar.AsyncState).Close();
                 StartSocket();
             }
             catch (Exception e)
@@ -231,6 +232,9 @@ namespace Model.VirtualPrinters
             catch (Exception e)
             {
                 Logger.LogError("Exception in AppDirectPort:Read: " + e.Message);
+                var state = (ConnectionState)ar.AsyncState;
+                state.ChildSocket.Close();
+                state.HybridStream.Dispose();
             }
         }
 
@@ -273,7 +277,8 @@ namespace Model.VirtualPrinters
                 DesiredPrinterAccess = PRINTER_ACCESS_MASK.PRINTER_ACCESS_USE,
                 pDatatype = "RAW"
             };
-            return SafePrinter.OpenPrinter(printerName, ref defaults).GetPrinter().pDriverName;
+            using (var printer = SafePrinter.OpenPrinter(printerName, ref defaults))
+                return printer.GetPrinter().pDriverName;
         }
     }
 }

@@ -163,7 +163,7 @@ namespace Model.VirtualPrinters
                         throw new ApplicationException("NamedPipeServerStream not connected");
                     }
                     var stream = new HybridStream();
-                    var context = Jobs.GetContextFromJobInformation(PrinterNames, stream);
+                    var context = Jobs.GetContextFromJobInformation(PrinterNames, stream) ?? new Context();
                     if (context != null)
                     {
                         _config.FillContext(context);
@@ -202,9 +202,10 @@ namespace Model.VirtualPrinters
                     else if (_stream == asyncResult.AsyncState) // the next pipe is not yet started
                         StartNewPipe();
                 }
-                catch
+                catch (Exception restartException)
                 {
-                    // Well we tried....
+                    Logger.LogError("Unable to start the next pipe: " + restartException.Message);
+                    _stopped.Set();
                 }
             }
         }
@@ -221,7 +222,8 @@ namespace Model.VirtualPrinters
                 DesiredPrinterAccess = PRINTER_ACCESS_MASK.PRINTER_ACCESS_USE,
                 pDatatype = "RAW"
             };
-            return SafePrinter.OpenPrinter(printerName, ref defaults).GetPrinter().pDriverName;
+            using (var printer = SafePrinter.OpenPrinter(printerName, ref defaults))
+                return printer.GetPrinter().pDriverName;
         }
     }
 }
