@@ -68,8 +68,8 @@ namespace Model.ServiceStatus {
         }
 
         private static Process GetServiceProcess() {
-            return Process.GetProcesses()
-                          .FirstOrDefault(process => process.ProcessName.Equals("PrintDistributorWindowsService"));
+            return Process.GetProcessesByName("PrintDistributorWindowsService")
+                          .FirstOrDefault();
         }
 
         public string GetServiceName() {

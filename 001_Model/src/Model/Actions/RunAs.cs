@@ -64,7 +64,8 @@ namespace Model.Actions
                 throw new Win32Exception(Marshal.GetLastWin32Error());
             try
             {
-                using (new WindowsIdentity(token).Impersonate())
+                using (var identity = new WindowsIdentity(token))
+                using (identity.Impersonate())
                 {
                     Runner.Run(Children, context);
                 }

@@ -180,6 +180,7 @@ namespace Model.Queues
                 {
                     Logger.LogError("See http://www.support.example/faq/unable_to_read_job_information.html");
                     Logger.LogWarning("Restarting socket in StandardQueue");
+                    state.HybridStream.Dispose();
                     childSocket.Shutdown(SocketShutdown.Both);
                     childSocket.Close();
                     // accept connection will fail since we already told it we would take the connection
@@ -326,7 +327,8 @@ namespace Model.Queues
         private static string GetDriver(string printerName)
         {
             var defaults = new PRINTER_DEFAULTS { DesiredPrinterAccess = PRINTER_ACCESS_MASK.PRINTER_ACCESS_USE, pDatatype = "RAW" };
-            return SafePrinter.OpenPrinter(printerName, ref defaults).GetPrinter().pDriverName;
+            using (var printer = SafePrinter.OpenPrinter(printerName, ref defaults))
+                return printer.GetPrinter().pDriverName;
         }
 
         private void WaitForSocketToEnterListeningState()

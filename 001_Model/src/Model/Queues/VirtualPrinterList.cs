@@ -15,7 +15,7 @@ namespace Model.Queues
             {
                 var item = this[i];
                 if (!predicate.Invoke(item)) continue;
-                Items.RemoveAt(i);
+                RemoveAt(i);
             }
         }
 

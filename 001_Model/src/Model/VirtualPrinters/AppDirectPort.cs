@@ -162,6 +162,7 @@ namespace Model.VirtualPrinters
 		        {
 		            Logger.LogError("See http://www.vendor.example/faq/unable_to_read_job_information.html");
 		            Logger.LogWarning("Restarting socket in AppDirectPort");
+		            state.HybridStream.Dispose();
 		            childSocket.Shutdown(SocketShutdown.Both);
 		            childSocket.Close();
 		            StartSocket();

@@ -16,7 +16,7 @@ namespace Model.VirtualPrinters
                 var obj = this[i];
                 if (predicate(obj))
                 {
-                    Items.RemoveAt(i);
+                    RemoveAt(i);
                 }
             }
         }
