@@ -5,7 +5,7 @@ namespace System.Printing
     using System.Runtime.InteropServices;
     using System.Text;
 
-    public class PrintQueue
+    public class PrintQueue : IDisposable
     {
         internal PrintQueue(string fullName)
         {
@@ -13,6 +13,10 @@ namespace System.Printing
         }
 
         public string FullName { get; }
+
+        public void Dispose()
+        {
+        }
     }
 
     public class LocalPrintServer : IDisposable

@@ -78,8 +78,9 @@ namespace Manager.Initialisers
             var managementScope = new ManagementScope(@"root\CIMV2", connectionOptions);
             managementScope.Connect();
             var objectQuery = new ObjectQuery("SELECT * FROM Win32_TCPIPPrinterPort WHERE Protocol='1' AND HostAddress='127.0.0.1'");
-            var managementObjectSearcher = new ManagementObjectSearcher(managementScope, objectQuery);
-            return managementObjectSearcher.Get().OfType<ManagementObject>();
+            using (var managementObjectSearcher = new ManagementObjectSearcher(managementScope, objectQuery))
+            using (var managementObjects = managementObjectSearcher.Get())
+                return managementObjects.OfType<ManagementObject>().ToList();
         }
 
         public Type Type => typeof (AppDirectPort);

@@ -16,7 +16,7 @@ namespace Manager.Initialisers
                 return false;
             }
 
-            var presenter = new PowerShellEditorPresenter { Code = powerShell.Code };
+            using var presenter = new PowerShellEditorPresenter { Code = powerShell.Code };
 
             if (!presenter.ShowDialog(form))
                 return false;

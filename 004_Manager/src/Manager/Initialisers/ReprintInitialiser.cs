@@ -39,9 +39,10 @@ namespace Manager.Initialisers
             try
             {
                 using (var printServer = new LocalPrintServer())
+                using (var defaultPrintQueue = printServer.DefaultPrintQueue)
                 {
-                    if (printServer.DefaultPrintQueue != null)
-                        return printServer.DefaultPrintQueue.FullName;
+                    if (defaultPrintQueue != null)
+                        return defaultPrintQueue.FullName;
                 }
             }
             catch (System.SystemException) { }

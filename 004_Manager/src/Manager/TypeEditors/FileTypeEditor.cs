@@ -14,7 +14,7 @@ namespace Manager.TypeEditors
         public override object EditValue(ITypeDescriptorContext context, IServiceProvider provider, object value)
         {
             var path = (string) value;
-            var dialog = new OpenFileDialog
+            using var dialog = new OpenFileDialog
             {
                 Multiselect = false,
                 CheckFileExists = true,

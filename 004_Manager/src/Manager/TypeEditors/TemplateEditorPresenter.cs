@@ -44,7 +44,7 @@ namespace Manager.TypeEditors
             {
                 control.Font = SystemFonts.MessageBoxFont;
             }
-            var installedFonts = new InstalledFontCollection();
+            using var installedFonts = new InstalledFontCollection();
             var font = new Font(installedFonts.Families.FirstOrDefault(f => f.Name == "Consolas") ?? FontFamily.GenericMonospace, 11);
             _templateEditorForm.resultTextBox.Font = font;
             InitialiseScintilla(font);
@@ -171,7 +171,8 @@ namespace Manager.TypeEditors
 
         public DialogResult ShowDialog(IWin32Window owner)
         {
-            return _templateEditorForm.ShowDialog(owner);
+            using (_templateEditorForm)
+                return _templateEditorForm.ShowDialog(owner);
         }
 
         private void UpdateHeight(bool multiline)

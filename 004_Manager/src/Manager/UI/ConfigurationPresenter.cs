@@ -42,6 +42,7 @@ namespace Manager.UI
 
             treeView.AfterSelect += (sender, args) => OnSelectionChanged();
             treeView.NodeMouseDoubleClick += (sender, args) => Edit(args.Node);
+            treeView.PreviewKeyDown += (sender, args) => args.IsInputKey |= args.KeyCode == Keys.Enter;
             treeView.KeyDown += (sender, args) =>
             {
                 if (args.KeyCode == Keys.Enter) Edit(treeView.SelectedNode);

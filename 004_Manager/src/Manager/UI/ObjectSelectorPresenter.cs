@@ -20,21 +20,23 @@ namespace Manager.UI
             _form.tabControl.Font = _font;
             _form.addButton.Font = _font;
             _form.cancelButton.Font = _font;
-            var graphics = _form.CreateGraphics();
+            using var graphics = _form.CreateGraphics();
             LineHeight = (int) (48 * graphics.DpiY/96);
         }
 
         public object SelectObject(Type type)
         {
             InitialiseForm();
-
-            AddTabs(type);
-
-            if (_form.ShowDialog() == DialogResult.OK)
+            using (_form)
             {
-                return CurrentListBox().SelectedItem;
+                AddTabs(type);
+
+                if (_form.ShowDialog() == DialogResult.OK)
+                {
+                    return CurrentListBox().SelectedItem;
+                }
+                return null;
             }
-            return null;
         }
 
         private void AddTabs(Type type)

@@ -63,7 +63,8 @@ namespace Manager.UI
                     _form.BeginInvoke((Action)_form.Close);
                 }
             }) { IsBackground = true, Name = _form.Text }.Start();
-            _form.ShowDialog(owner);
+            using (_form)
+                _form.ShowDialog(owner);
         }
     }
 }

@@ -23,7 +23,8 @@ namespace Manager.TypeEditors.IntervalTypeEditor
 
             var editor = new IntervalEditorPresenter(interval);
 
-            return editorService.ShowDialog(editor.Form) == DialogResult.OK ? editor.Interval : interval;
+            using (editor.Form)
+                return editorService.ShowDialog(editor.Form) == DialogResult.OK ? editor.Interval : interval;
         }
 
         public override UITypeEditorEditStyle GetEditStyle(ITypeDescriptorContext context)

@@ -6,7 +6,7 @@ using DialogForm = Manager.UI.DialogForm;
 
 namespace Manager.TypeEditors.PowerShellEditor
 {
-    internal class PowerShellEditorPresenter
+    internal class PowerShellEditorPresenter : System.IDisposable
     {
         private readonly Scintilla _scintilla;
         private readonly DialogForm _form;
@@ -30,11 +30,13 @@ namespace Manager.TypeEditors.PowerShellEditor
             return _form.ShowDialog(owner) == System.Windows.Forms.DialogResult.OK;
         }
 
+        public void Dispose() => _form.Dispose();
+
         private Scintilla CreateScintilla(Size size)
         {
             const string fontName = "Consolas";
 
-            InstalledFontCollection ifc = new InstalledFontCollection();
+            using InstalledFontCollection ifc = new InstalledFontCollection();
             var font = ifc.Families.FirstOrDefault(f => f.Name == fontName) ?? FontFamily.GenericMonospace;
 
             var scintilla = new Scintilla

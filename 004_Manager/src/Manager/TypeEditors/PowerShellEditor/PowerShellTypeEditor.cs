@@ -15,7 +15,7 @@ namespace Manager.TypeEditors.PowerShellEditor
                 throw new ArgumentNullException(nameof(PowerShellTypeEditor) + "::EditValue");
             }
 
-            var presenter = new PowerShellEditorPresenter { Code = value as string };
+            using var presenter = new PowerShellEditorPresenter { Code = value as string };
 
             return presenter.ShowDialog(null) ? presenter.Code : value;
         }

@@ -45,7 +45,7 @@ namespace Manager.TypeEditors.ScriptEditor
         private void InitialiseScintilla(ScintillaNET.Scintilla scintilla)
         {
             var fontName = "Consolas";
-            var installedFonts = new System.Drawing.Text.InstalledFontCollection();
+            using var installedFonts = new System.Drawing.Text.InstalledFontCollection();
             var fontFamily =
                 installedFonts
                     .Families
@@ -143,7 +143,8 @@ namespace Manager.TypeEditors.ScriptEditor
         public DialogResult ShowDialog(Form owner)
         {
             _form.langaugeComboBox.SelectedIndex = (int)Language;
-            return _form.ShowDialog(owner);
+            using (_form)
+                return _form.ShowDialog(owner);
         }
 
         void OnFormClosing(object sender, CancelEventArgs cancelEventArgs)
