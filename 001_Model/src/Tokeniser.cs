@@ -43,6 +43,9 @@ public class Tokeniser
                 yield return token;
         }
 
+        if (_inTagOrVariable)
+            throw new ApplicationException("Unexpected end of template in line " + GetLineNumber() + " column " + GetColumnNumber());
+
         if (_pos > _start)
             yield return CreateToken(TokenType.Text, _template.Substring(_start, _pos - _start));
     }
@@ -303,7 +306,7 @@ public class Tokeniser
     private int GetLineNumber()
     {
         var lineNumber = 1;
-        for (var i = 0; i < _template.Length && i < _pos; i++)
+        for (var i = 0; i < _template.Length && i < _start; i++)
             if (_template[i] == '\n')
                 lineNumber++;
         return lineNumber;
@@ -312,7 +315,7 @@ public class Tokeniser
     private int GetColumnNumber()
     {
         var columnNumber = 1;
-        for (var i = 0; i < _template.Length && i < _pos; i++)
+        for (var i = 0; i < _template.Length && i < _start; i++)
             if (_template[i] == '\n')
                 columnNumber = 1;
             else

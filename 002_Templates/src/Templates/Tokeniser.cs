@@ -43,6 +43,9 @@ namespace Templates
                 }
             }
 
+            if (_inTagOrVariable)
+                throw new ApplicationException("Unexpected end of template in line " + GetLineNumber() + " column " + GetColumnNumber());
+
             if (_pos > _start)
                 yield return CreateToken(TokenType.Text, _template.Substring(_start, _pos - _start));
         }
@@ -271,14 +274,14 @@ namespace Templates
         private int GetLineNumber()
         {
             var line = 1;
-            for (var i = 0; i < _template.Length && i < _pos; i++) if (_template[i] == '\n') line++;
+            for (var i = 0; i < _template.Length && i < _start; i++) if (_template[i] == '\n') line++;
             return line;
         }
 
         private int GetColumnNumber()
         {
             var column = 1;
-            for (var i = 0; i < _template.Length && i < _pos; i++) if (_template[i] == '\n') column = 1; else column++;
+            for (var i = 0; i < _template.Length && i < _start; i++) if (_template[i] == '\n') column = 1; else column++;
             return column;
         }
     }
