@@ -284,13 +284,13 @@ namespace Model
 
         private void Match(TokenType tokenType, string value)
         {
-            if (_currentToken?.Value != value)
+            if (_currentToken.Value != value)
             {
                 throw new ApplicationException(string.Format("Unexpected token value, was {0} when should be {1} at line {2} column {3}",
-                _currentToken?.Value,
+                _currentToken.Value,
                 value,
-                _currentToken?.Line,
-                _currentToken?.Column));
+                _currentToken.Line,
+                _currentToken.Column));
             }
 
             Match(tokenType);
@@ -301,10 +301,10 @@ namespace Model
             if (_tokens.Current?.TokenType != tokenType)
             {
                 throw new ApplicationException(string.Format("Unexpected token type, was {0} when should be {1} at line {2} column {3}",
-                    _currentToken?.TokenType,
+                    _currentToken.TokenType,
                     tokenType,
-                    _currentToken?.Line,
-                    _currentToken?.Column));
+                    _currentToken.Line,
+                    _currentToken.Column));
             }
             _currentToken = _tokens.MoveNext() ? _tokens.Current : null;
         }

@@ -248,14 +248,14 @@ namespace Templates {
     }
 
     private void Match(TokenType tokenType, string value) {
-      if (_currentToken?.Value != value)
-        throw new ApplicationException(string.Format("Unexpected token value, was {0} when should be {1} at line {2} column {3}", _currentToken?.Value, value, _currentToken?.Line, _currentToken?.Column));
+      if (_currentToken.Value != value)
+        throw new ApplicationException(string.Format("Unexpected token value, was {0} when should be {1} at line {2} column {3}", _currentToken.Value, value, _currentToken.Line, _currentToken.Column));
       Match(tokenType);
     }
 
     private void Match(TokenType tokenType) {
       if (_tokens.Current?.TokenType != tokenType)
-        throw new ApplicationException(string.Format("Unexpected token type, was {0} when should be {1} at line {2} column {3}", _currentToken?.TokenType, tokenType, _currentToken?.Line, _currentToken?.Column));
+        throw new ApplicationException(string.Format("Unexpected token type, was {0} when should be {1} at line {2} column {3}", _currentToken.TokenType, tokenType, _currentToken.Line, _currentToken.Column));
 
       _currentToken = _tokens.MoveNext() ? _tokens.Current : null;
     }

@@ -145,10 +145,15 @@ namespace Model.Queues
             {
                 Logger.LogError(ex.Message);
                 childSocket?.Close();
-                var serverSocket = _socket;
-                if (serverSocket != null) serverSocket.BeginAccept(AcceptConnection, serverSocket);
-                else _stopped.Set();
+                AcceptNextConnection();
             }
+        }
+
+        private void AcceptNextConnection()
+        {
+            var serverSocket = _socket;
+            if (serverSocket != null) serverSocket.BeginAccept(AcceptConnection, serverSocket);
+            else _stopped.Set();
         }
 
         private void Read(IAsyncResult ar)
@@ -172,15 +177,7 @@ namespace Model.Queues
                     state.HybridStream.Dispose();
                     state.ChildSocket.Close();
                     state.ChildSocket.Dispose();
-                    var serverSocket = _socket;
-                    if (serverSocket != null)
-                    {
-                        serverSocket.BeginAccept(AcceptConnection, _socket);
-                    }
-                    else
-                    {
-                        _stopped.Set();
-                    }
+                    AcceptNextConnection();
                 }
                 else
                 {
@@ -209,9 +206,7 @@ namespace Model.Queues
                 var state = (ConnectionState)ar.AsyncState;
                 state.ChildSocket.Close();
                 state.HybridStream.Close();
-                var serverSocket = _socket;
-                if (serverSocket != null) serverSocket.BeginAccept(AcceptConnection, serverSocket);
-                else _stopped.Set();
+                AcceptNextConnection();
             }
         }
 

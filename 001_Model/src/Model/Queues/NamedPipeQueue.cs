@@ -173,10 +173,7 @@ namespace Model.Queues
                         
                         var printfile = new HybridStream();
                         var context = Jobs.GetContextFromJobInformation(PrinterNames, printfile) ?? new Context();
-                        if (context != null)
-                        {
-                            _config.FillContext(context);
-                        }
+                        _config.FillContext(context);
 
                         bool stopped = _stop.WaitOne(0);
                         if (!stopped)

@@ -164,10 +164,7 @@ namespace Model.VirtualPrinters
                     }
                     var stream = new HybridStream();
                     var context = Jobs.GetContextFromJobInformation(PrinterNames, stream) ?? new Context();
-                    if (context != null)
-                    {
-                        _config.FillContext(context);
-                    }
+                    _config.FillContext(context);
                     var stop = _stop.WaitOne(0); // Does not block
                         if (!stop)
                     {
