@@ -24,6 +24,8 @@ namespace Tests
             Environment.SetEnvironmentVariable("PRINTDISTRIBUTOR_DATA", Directory);
             Environment.SetEnvironmentVariable("WINSPOOL_DIR", Path.Combine(Directory, "spooler"));
             Environment.SetEnvironmentVariable("WINSVC_STATE_DIR", Path.Combine(Directory, "scm"));
+            // Mono makes the machine's data protection key on first use. Making it here, before the test collections run side by side, keeps each from making a key of its own.
+            Model.StringEncryptor.Encrypt(new byte[1]);
         }
     }
 }
