@@ -137,9 +137,7 @@ namespace Model.Queues
             catch (SocketException ex) when (ex.SocketErrorCode == SocketError.ConnectionReset) // An existing connection was forcibly closed by the remote host. 
             {
                 Logger.LogError($"SocketException {ex.ErrorCode} in {nameof(DirectPrinterQueue)}:{nameof(AcceptConnection)}. {ex.Message}");
-                ((Socket)ar.AsyncState).Close();
-                if (_socket != null) _socket = CreateSocketBindListenAndAccept();
-                else _stopped.Set();
+                RestartSocket((Socket)ar.AsyncState);
             }
             catch (Exception ex)
             {
@@ -147,6 +145,13 @@ namespace Model.Queues
                 childSocket?.Close();
                 AcceptNextConnection();
             }
+        }
+
+        private void RestartSocket(Socket listeningSocket)
+        {
+            listeningSocket?.Close();
+            if (_socket != null) _socket = CreateSocketBindListenAndAccept();
+            else _stopped.Set();
         }
 
         private void AcceptNextConnection()
@@ -192,13 +197,7 @@ namespace Model.Queues
                 var state = (ConnectionState)ar.AsyncState;
                 state.ChildSocket.Close();
                 state.HybridStream.Close();
-                var serverSocket = _socket;
-                if (serverSocket != null)
-                {
-                    serverSocket.Close();
-                    _socket = CreateSocketBindListenAndAccept();
-                }
-                else _stopped.Set();
+                RestartSocket(_socket);
             }
             catch (Exception ex)
             {
